@@ -188,7 +188,7 @@ public sealed class IndexManager : IAsyncDisposable
             var volume = VolumeIndex.Open(
                 slot.Drive,
                 progress: (done, total) => { slot.RecordsDone = done; slot.RecordsTotal = total; },
-                onPreview: store =>
+                storeReady: store =>
                     previewLoops.Add(Task.Run(() => PreviewLoop(slot, store, previewing.Token))),
                 walkOnly: _walkOnly);
             sw.Stop();

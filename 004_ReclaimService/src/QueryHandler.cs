@@ -156,7 +156,7 @@ public sealed partial class QueryHandler
         }
         RequireReadable($"{drive}:\\");
 
-        var slot = _indexes.Request(drive, rebuild: false);
+        var slot = _indexes.Request(drive, force: false);
         WriteStatus(slot);
     }
 
@@ -170,7 +170,7 @@ public sealed partial class QueryHandler
         RequireDrive(drive);
         RequireReadable($"{drive}:\\");
 
-        var slot = _indexes.Request(drive, rebuild: true);
+        var slot = _indexes.Request(drive, force: true);
         _log($"{drive}: re-reading the volume on request");
         WriteStatus(slot);
     }
@@ -1688,7 +1688,7 @@ public sealed partial class QueryHandler
     {
         // The query itself asks for the read, without a rebuild, then refuses with Unavailable so
         // the client can ask again later.
-        _indexes.Request(drive, rebuild: false);
+        _indexes.Request(drive, force: false);
         var message = slot.Message;
         var why = message != null && message.Length > 0 ? $"{drive}: {message} — reading it again." : $"{drive}: is being read.";
         return new ServiceException(ErrorCode.Unavailable, why);
@@ -1733,4 +1733,20 @@ public sealed partial class QueryHandler
     private const int ErrorInvalidName = 123;
 
     private List<VolumeInfo> KnownVolumes() => Volumes.Enumerate(_indexes.WalkOnly);
+
+    /// <summary>The volumes this service can see, each with its index's state, as the service sees them.</summary>
+    private void ListVolumes()
+    {
+        var volumes = AsService.Run(KnownVolumes);
+        _writer.WriteInt32(volumes.Count);
+        foreach (var volume in volumes)
+        {
+            _writer.WriteChar(volume.Drive);
+            _writer.WriteString(volume.Label);
+            _writer.WriteString(volume.Filesystem);
+            _writer.WriteInt64(volume.TotalBytes);
+            _writer.WriteInt64(volume.FreeBytes);
+            _writer.WriteByte((byte)(_indexes.Find(volume.Drive)?.State ?? IndexState.NotIndexed));
+        }
+    }
 }

@@ -1,0 +1,36 @@
+// Stand-in for the Windows host: .NET's Windows-only pipe-security API, compiled into the
+// assemblies that call it only when the build is not on Windows. The access rules are kept, and
+// a pipe that only the current user may open is created current-user-only; any other is an
+// ordinary pipe.
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace System.IO.Pipes;
+
+internal sealed class PipeAccessRule(SecurityIdentifier identity, PipeAccessRights rights, AccessControlType type)
+{
+    public SecurityIdentifier IdentityReference { get; } = identity;
+
+    public PipeAccessRights PipeAccessRights { get; } = rights;
+
+    public AccessControlType AccessControlType { get; } = type;
+}
+
+internal sealed class PipeSecurity
+{
+    internal List<PipeAccessRule> Rules { get; } = [];
+
+    public void AddAccessRule(PipeAccessRule rule) => Rules.Add(rule);
+}
+
+internal static class NamedPipeServerStreamAcl
+{
+    public static NamedPipeServerStream Create(string pipeName, PipeDirection direction, int maxNumberOfServerInstances,
+        PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize, PipeSecurity? pipeSecurity)
+    {
+        using var self = WindowsIdentity.GetCurrent();
+        if (pipeSecurity is { Rules.Count: > 0 } && pipeSecurity.Rules.All(r => r.IdentityReference.Value == self.User!.Value))
+            options |= PipeOptions.CurrentUserOnly;
+        return new NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+    }
+}
