@@ -162,7 +162,7 @@ public sealed class NodeStore
             throw new InvalidOperationException($"At most {MaxWriters} parse threads are supported.");
         // Each writer owns its own blob and used count, so parse threads append names without
         // sharing a lock.
-        _nameBlobs[writer] = new Segmented<byte>(NameBlocks, shift: NameShift);
+        _nameBlobs[writer] = new Segmented<byte>(NameBlocks, blockShift: NameShift);
         return writer;
     }
 
@@ -659,8 +659,8 @@ public sealed class NodeStore
         lock (_growth)
         {
             if (_idLow is not null) return;
-            var low = new Segmented<ulong>(MaxBlocks, shift: NodeShift);
-            var high = new Segmented<ulong>(MaxBlocks, shift: NodeShift);
+            var low = new Segmented<ulong>(MaxBlocks, blockShift: NodeShift);
+            var high = new Segmented<ulong>(MaxBlocks, blockShift: NodeShift);
             int blocks = _capacity >> NodeShift;
             for (int block = 0; block < blocks; block++) { low.Add(block); high.Add(block); }
             // Readers test _idLow alone, so _idHigh must already be set when _idLow becomes
@@ -1438,7 +1438,7 @@ public sealed class NodeStore
         // Sized to 65,536 buckets up front; Intern doubles the table when it passes about 86%
         // load.
         Reserve(NodeBlockSize);
-        _internBlob = new Segmented<byte>(InternBlocks, shift: NameShift);
+        _internBlob = new Segmented<byte>(InternBlocks, blockShift: NameShift);
         _internUsed = 0;
 
         var ids = new int[Capacity];
@@ -1590,7 +1590,7 @@ public sealed class NodeStore
         lock (_growth)
         {
             if (_securityId is not null) return;
-            var column = new Segmented<uint>(MaxBlocks, shift: NodeShift);
+            var column = new Segmented<uint>(MaxBlocks, blockShift: NodeShift);
             // Sized under the growth lock so Reach adds later blocks to this column too.
             int blocks = _capacity >> NodeShift;
             for (int block = 0; block < blocks; block++) column.Add(block);

@@ -676,7 +676,7 @@ public sealed class MftReader
     /// and the final chunk of a volume is frequently short. Looping here
     /// keeps the rest of the pipeline free of special cases.
     /// </summary>
-    private static int ReadExact(SafeFileHandle handle, byte[] buffer, long offset)
+    internal static int ReadExact(SafeFileHandle handle, byte[] buffer, long offset)
         => ReadExact(handle, buffer.AsSpan(), offset);
 
     private static int ReadExact(SafeFileHandle handle, Span<byte> buffer, long offset)

@@ -9,6 +9,13 @@ namespace Reclaim.Indexer.Ntfs;
 /// </summary>
 public sealed class UnsupportedFilesystemException : Exception
 {
+    public UnsupportedFilesystemException(string oemId, string filesystem)
+        : base($"The volume holds {filesystem}, not NTFS.")
+    {
+        OemId = oemId;
+        Filesystem = filesystem;
+    }
+
     public string OemId { get; }
     public string Filesystem { get; }
 }

@@ -1,0 +1,240 @@
+/* Stand-in for the Windows host: the kernel32 entry points the indexer calls, built with gcc as
+ * kernel32.dll.so (the name .NET probes for a DllImport of kernel32.dll) when the build is not on
+ * Windows. RECLAIM_VOLUMES ("Z=/abs/z.img;Y=/abs/y.img") maps drive letters to NTFS images: \\.\Z:
+ * opens the image read-only, and paths under Z:\ are answered from the image's ntfs-3g mount while it
+ * has one. A failure sets errno to the Windows error a device without the feature gives, which is what
+ * Marshal.GetLastPInvokeError reads. Handles are file descriptors. */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dirent.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <iconv.h>
+#include <mntent.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <sys/sysinfo.h>
+#include <unistd.h>
+
+typedef int BOOL;
+typedef uint16_t WCHAR;
+typedef intptr_t HANDLE;
+#define INVALID_HANDLE ((HANDLE)-1)
+
+enum
+{
+    ERROR_INVALID_FUNCTION = 1, ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3, ERROR_ACCESS_DENIED = 5,
+    ERROR_NO_MORE_FILES = 18, ERROR_NOT_READY = 21, ERROR_NOT_SUPPORTED = 50, ERROR_INVALID_PARAMETER = 87,
+    ERROR_INSUFFICIENT_BUFFER = 122, ERROR_JOURNAL_NOT_ACTIVE = 1179,
+};
+
+static int fail(int error)
+{
+    errno = error;
+    return 0;
+}
+
+static size_t convert(const char *to, const char *from, const void *in, size_t length, void *out, size_t room)
+{
+    iconv_t cd = iconv_open(to, from);
+    char *source = (char *)in, *target = out;
+    size_t left = room;
+    iconv(cd, &source, &length, &target, &left);
+    iconv_close(cd);
+    return room - left;
+}
+
+/* The image RECLAIM_VOLUMES maps a drive letter to. */
+static int image_of(char letter, char *image, size_t room)
+{
+    for (const char *at = getenv("RECLAIM_VOLUMES"); at && *at;)
+    {
+        size_t length = strcspn(at, ";");
+        if (length > 2 && at[1] == '=' && toupper((unsigned char)at[0]) == toupper((unsigned char)letter)
+            && length - 2 < room)
+        {
+            memcpy(image, at + 2, length - 2);
+            image[length - 2] = 0;
+            return 1;
+        }
+        at += length + (at[length] == ';');
+    }
+    return 0;
+}
+
+/* Where the image is mounted, as /proc/self/mounts names it. */
+static int mount_of(const char *image, char *directory, size_t room)
+{
+    FILE *mounts = setmntent("/proc/self/mounts", "r");
+    struct mntent *mount;
+    int found = 0;
+    while (mounts && !found && (mount = getmntent(mounts)))
+        if (strcmp(mount->mnt_fsname, image) == 0 && strlen(mount->mnt_dir) < room)
+            found = strcpy(directory, mount->mnt_dir) != NULL;
+    if (mounts) endmntent(mounts);
+    return found;
+}
+
+/* What each directory handle is listing, by descriptor. */
+static DIR *listing[4096];
+
+/* \\.\X: is the volume itself; \\?\X:\... and X:\... are paths on it. */
+HANDLE CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *security, uint32_t disposition,
+    uint32_t flags, HANDLE template)
+{
+    char path[4096], image[4096], mounted[4096], full[8192];
+    size_t units = 0;
+    while (name[units]) units++;
+    path[convert("UTF-8", "UTF-16LE", name, units * 2, path, sizeof path - 1)] = 0;
+    for (char *c = path; *c; c++)
+        if (*c == '\\') *c = '/';
+    int raw = strncmp(path, "//./", 4) == 0;
+    char *at = raw || strncmp(path, "//?/", 4) == 0 ? path + 4 : path;
+    if (!isalpha((unsigned char)at[0]) || at[1] != ':' || !image_of(at[0], image, sizeof image))
+        return fail(raw ? ERROR_FILE_NOT_FOUND : ERROR_PATH_NOT_FOUND), INVALID_HANDLE;
+
+    int fd;
+    if (raw)
+        fd = at[2] ? (errno = ENOENT, -1) : open(image, O_RDONLY | O_CLOEXEC);
+    else if (!mount_of(image, mounted, sizeof mounted))
+        return fail(ERROR_NOT_READY), INVALID_HANDLE;
+    else
+        fd = (snprintf(full, sizeof full, "%s/%s", mounted, at + 2), open(full, O_RDONLY | O_CLOEXEC));
+    if (fd < 0)
+        return fail(errno == ENOENT ? ERROR_FILE_NOT_FOUND : errno == ENOTDIR ? ERROR_PATH_NOT_FOUND
+            : errno == EACCES || errno == EPERM ? ERROR_ACCESS_DENIED : ERROR_INVALID_FUNCTION), INVALID_HANDLE;
+    if (fd < 4096 && listing[fd])
+    {
+        closedir(listing[fd]);
+        listing[fd] = NULL;
+    }
+    return fd;
+}
+
+/* An image has no USN journal, and no device here answers other control codes. */
+BOOL DeviceIoControl(HANDLE device, uint32_t code, void *input, uint32_t inputLength, void *output,
+    uint32_t outputLength, uint32_t *returned, void *overlapped)
+{
+    return fail(code == 0x900F4 || code == 0x900BB ? ERROR_JOURNAL_NOT_ACTIVE : ERROR_INVALID_FUNCTION);
+}
+
+static int64_t filetime(struct timespec t)
+{
+    return (t.tv_sec + 11644473600LL) * 10000000LL + t.tv_nsec / 100;
+}
+
+/* FileIdInfo (18) and FileIdExtdDirectoryInfo (19), from the mount's own inode numbers and sizes. */
+BOOL GetFileInformationByHandleEx(HANDLE file, int infoClass, void *buffer, uint32_t length)
+{
+    struct stat st;
+    int fd = (int)file;
+    if (infoClass == 18)
+    {
+        if (length < 24 || fstat(fd, &st)) return fail(ERROR_INVALID_PARAMETER);
+        uint64_t *info = buffer;
+        info[0] = st.st_dev;
+        info[1] = st.st_ino;
+        info[2] = 0;
+        return 1;
+    }
+    if (infoClass != 19 || fd < 0 || fd >= 4096) return fail(ERROR_INVALID_PARAMETER);
+    if (!listing[fd])
+    {
+        int copy = dup(fd);
+        if (copy < 0 || !(listing[fd] = fdopendir(copy))) return fail(ERROR_INVALID_PARAMETER);
+    }
+
+    uint8_t *out = buffer, *previous = NULL;
+    size_t used = 0;
+    for (;;)
+    {
+        long mark = telldir(listing[fd]);
+        struct dirent *entry = readdir(listing[fd]);
+        if (!entry) break;
+        WCHAR name[1024];
+        size_t bytes = convert("UTF-16LE", "UTF-8", entry->d_name, strlen(entry->d_name), name, sizeof name);
+        if (used + 88 + bytes > length)
+        {
+            seekdir(listing[fd], mark);
+            break;
+        }
+        if (fstatat(dirfd(listing[fd]), entry->d_name, &st, AT_SYMLINK_NOFOLLOW)) continue;
+
+        uint8_t *info = out + used;
+        memset(info, 0, 88);
+        if (previous) *(uint32_t *)previous = (uint32_t)(info - previous);
+        previous = info;
+        int64_t *sizes = (int64_t *)(info + 8);
+        sizes[0] = filetime(st.st_mtim);
+        sizes[1] = filetime(st.st_atim);
+        sizes[2] = filetime(st.st_mtim);
+        sizes[3] = filetime(st.st_ctim);
+        sizes[4] = S_ISDIR(st.st_mode) ? 0 : st.st_size;
+        sizes[5] = (int64_t)st.st_blocks * 512;
+        *(uint32_t *)(info + 56) = S_ISDIR(st.st_mode) ? 0x10 : S_ISLNK(st.st_mode) ? 0x400 : 0x20;
+        *(uint32_t *)(info + 60) = (uint32_t)bytes;
+        *(uint64_t *)(info + 72) = st.st_ino;
+        memcpy(info + 88, name, bytes);
+        used += (88 + bytes + 7) & ~(size_t)7;
+    }
+    return used ? 1 : fail(ERROR_NO_MORE_FILES);
+}
+
+/* Files here are reached by path only. */
+HANDLE OpenFileById(HANDLE volume, const void *id, uint32_t access, uint32_t share, void *security, uint32_t flags)
+{
+    return fail(ERROR_NOT_SUPPORTED), INVALID_HANDLE;
+}
+
+uint32_t GetFinalPathNameByHandleW(HANDLE file, WCHAR *path, uint32_t length, uint32_t flags)
+{
+    return fail(ERROR_NOT_SUPPORTED);
+}
+
+/* MEMORYSTATUSEX from sysinfo: the commit limit is memory and swap together. */
+BOOL GlobalMemoryStatusEx(uint64_t *status)
+{
+    struct sysinfo s;
+    if (sysinfo(&s)) return fail(ERROR_INVALID_FUNCTION);
+    uint64_t unit = s.mem_unit, total = s.totalram * unit, available = (s.freeram + s.bufferram) * unit;
+    memset(status + 1, 0, 7 * sizeof *status);
+    ((uint32_t *)status)[1] = total ? (uint32_t)(100 - 100 * available / total) : 0;
+    status[1] = total;
+    status[2] = available;
+    status[3] = total + s.totalswap * unit;
+    status[4] = available + s.freeswap * unit;
+    return 1;
+}
+
+/* RelationProcessorCore: one 48-byte entry per core, a core being a CPU that leads its thread siblings. */
+BOOL GetLogicalProcessorInformationEx(int relationship, uint8_t *buffer, uint32_t *length)
+{
+    if (relationship != 0) return fail(ERROR_INVALID_PARAMETER);
+    uint32_t cores = 0;
+    for (int cpu = 0, count = (int)sysconf(_SC_NPROCESSORS_CONF); cpu < count; cpu++)
+    {
+        char path[96];
+        int first = cpu;
+        snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%d/topology/thread_siblings_list", cpu);
+        FILE *siblings = fopen(path, "r");
+        if (siblings && fscanf(siblings, "%d", &first) != 1) first = cpu;
+        if (siblings) fclose(siblings);
+        if (first != cpu) continue;
+        if ((cores + 1) * 48 <= *length)
+        {
+            uint8_t *entry = buffer + cores * 48;
+            memset(entry, 0, 48);
+            *(uint32_t *)(entry + 4) = 48;
+            *(uint16_t *)(entry + 30) = 1;
+            *(uint64_t *)(entry + 32) = 1ULL << (cpu % 64);
+            *(uint16_t *)(entry + 40) = (uint16_t)(cpu / 64);
+        }
+        cores++;
+    }
+    BOOL enough = cores * 48 <= *length;
+    *length = cores * 48;
+    return enough ? 1 : fail(ERROR_INSUFFICIENT_BUFFER);
+}
