@@ -29,7 +29,7 @@ public static class DirectoryWalker
         storeReady?.Invoke(store);
 
         int next = RootNode + 1;
-        long files = 0, directories = 1, overflow = 0, listed = 0, queued = 1;
+        long files = 0, directories = 0, overflow = 0, listed = 0, queued = 1;
         var incomplete = new HashSet<int>();
         var buffer = new byte[64 * 1024];
         // Depth first; each directory comes off the stack a second time once everything beneath it has.
@@ -116,7 +116,7 @@ public static class DirectoryWalker
             Store = store,
             DriveLetter = drive,
             RecordsTotal = store.Capacity,
-            RecordsInUse = files + directories,
+            RecordsInUse = files + directories + 1,
             Files = files,
             Directories = directories,
             NextFreeNode = next,

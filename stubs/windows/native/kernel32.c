@@ -180,7 +180,11 @@ BOOL GetFileInformationByHandleEx(HANDLE file, int infoClass, void *buffer, uint
         memcpy(info + 88, name, bytes);
         used += (88 + bytes + 7) & ~(size_t)7;
     }
-    return used ? 1 : fail(ERROR_NO_MORE_FILES);
+    if (used) return 1;
+    /* The listing is done: let go of the directory, so the mount can be unmounted. */
+    closedir(listing[fd]);
+    listing[fd] = NULL;
+    return fail(ERROR_NO_MORE_FILES);
 }
 
 /* Files here are reached by path only. */
