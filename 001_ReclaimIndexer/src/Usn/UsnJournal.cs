@@ -150,12 +150,12 @@ public static class UsnJournal
             if (recordLength < 8 || recordLength > record.Length) break;
             record = record[..recordLength];
             ushort major = BinaryPrimitives.ReadUInt16LittleEndian(record[4..]);
-            // Version 3 widens both ids to 128 bits, which moves every later field by 16 bytes.
+            // Version 3 widens both ids to 128 bits: the parent's moves by 8 bytes, every later field by 16.
             int wide = major == 3 ? 16 : 0;
             if ((major == 2 || major == 3) && recordLength >= 60 + wide)
             {
                 var file = ReadId(record[8..], wide != 0);
-                var parent = ReadId(record[(16 + wide)..], wide != 0);
+                var parent = ReadId(record[(16 + wide / 2)..], wide != 0);
                 int nameLength = BinaryPrimitives.ReadUInt16LittleEndian(record[(56 + wide)..]);
                 int nameOffset = BinaryPrimitives.ReadUInt16LittleEndian(record[(58 + wide)..]);
                 var name = nameOffset + nameLength <= recordLength
