@@ -27,6 +27,9 @@ public sealed class ParseContext
 {
     public int BytesPerSector { get; init; }
     public int BytesPerCluster { get; init; }
+
+    /// <summary>The runs of the attribute being measured, reused from one to the next.</summary>
+    internal List<DataRun> Runs { get; } = new(16);
 }
 
 /// <summary>
@@ -66,9 +69,9 @@ public readonly ref struct ParsedRecord
 /// preferred $FILE_NAME, and sums the sizes of its streams and indexes.
 /// </summary>
 /// <remarks>
-/// A non-resident attribute's sizes are taken from its first segment (VCN 0) only, wherever that segment
-/// lives, so an attribute split over extension records is counted once. Resident streams occupy no
-/// clusters and add only to the logical size.
+/// Each segment of a non-resident attribute adds the clusters its runs hold, and the first segment (VCN 0)
+/// the stream's logical size, wherever the segments live, so an attribute split over extension records is
+/// counted once. Resident streams occupy no clusters and add only to the logical size.
 /// </remarks>
 public static class MftRecordParser
 {
@@ -135,21 +138,28 @@ public static class MftRecordParser
             bool named = attribute[9] != 0;
             if (nonResident)
             {
+                if (type != NtfsAttributes.Data && type != NtfsAttributes.IndexAllocation) continue;
                 if (length < 0x40) return ParseOutcome.Malformed;
-                // Only the segment that starts at VCN 0 carries the attribute's sizes.
-                if (BinaryPrimitives.ReadInt64LittleEndian(attribute[16..]) != 0) continue;
-                // Compressed and sparse attributes record the clusters they really hold at 0x40.
-                ushort attributeFlags = BinaryPrimitives.ReadUInt16LittleEndian(attribute[12..]);
-                bool compacted = (attributeFlags & 0x8001) != 0
-                    && BinaryPrimitives.ReadUInt16LittleEndian(attribute[0x20..]) >= 0x48;
-                long allocated = BinaryPrimitives.ReadInt64LittleEndian(attribute[(compacted ? 0x40 : 0x28)..]);
-                if (type == NtfsAttributes.Data && !named)
+                // The clusters this segment really holds: holes (sparse or compressed away) hold none,
+                // whatever the header's allocated size says, as $BadClus's volume-sized hole shows.
+                int pairs = BinaryPrimitives.ReadUInt16LittleEndian(attribute[0x20..]);
+                context.Runs.Clear();
+                if (pairs < 0x40 || pairs >= length || !DataRuns.TryDecode(attribute[pairs..], context.Runs))
+                    return ParseOutcome.Malformed;
+                long clusters = 0;
+                foreach (var run in context.Runs)
+                    if (!run.IsSparse) clusters += run.ClusterCount;
+                long allocated = clusters * context.BytesPerCluster;
+
+                if (type == NtfsAttributes.IndexAllocation) indexAllocated += allocated;
+                else if (named) adsAllocated += allocated;
+                else
                 {
-                    dataLogical += BinaryPrimitives.ReadInt64LittleEndian(attribute[0x30..]);
                     dataAllocated += allocated;
+                    // Only the segment that starts at VCN 0 carries the stream's size.
+                    if (BinaryPrimitives.ReadInt64LittleEndian(attribute[16..]) == 0)
+                        dataLogical += BinaryPrimitives.ReadInt64LittleEndian(attribute[0x30..]);
                 }
-                else if (type == NtfsAttributes.Data) adsAllocated += allocated;
-                else if (type == NtfsAttributes.IndexAllocation) indexAllocated += allocated;
                 continue;
             }
 
