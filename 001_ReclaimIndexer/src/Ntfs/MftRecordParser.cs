@@ -134,6 +134,11 @@ public static class MftRecordParser
             var attribute = record.Slice(offset, length);
             offset += length;
 
+            if (type == NtfsAttributes.AttributeList)
+            {
+                flags |= RecordFlags.HasAttributeList;
+                continue;
+            }
             bool nonResident = attribute[8] != 0;
             bool named = attribute[9] != 0;
             if (nonResident)
@@ -163,11 +168,6 @@ public static class MftRecordParser
                 continue;
             }
 
-            if (type == NtfsAttributes.AttributeList)
-            {
-                flags |= RecordFlags.HasAttributeList;
-                continue;
-            }
             if (type != StandardInformation && type != FileName && !(type == NtfsAttributes.Data && !named)) continue;
             if (!NtfsAttributes.TryGetResidentValue(attribute, out var value)) return ParseOutcome.Malformed;
 

@@ -27,6 +27,14 @@ public sealed class Volumes : IDisposable
         File.WriteAllBytes(Path.Combine(tree, "docs", "report.bin"), RandomNumberGenerator.GetBytes(10_000));
         File.WriteAllText(Path.Combine(tree, "docs", "deep", "note.txt"), "hello");
         File.WriteAllBytes(Path.Combine(tree, "media", "clip.bin"), RandomNumberGenerator.GetBytes(300_000));
+        // 200 extents with holes between: too many runs for one record, so ntfs-3g moves the stream and the
+        // name into extension records under a non-resident attribute list.
+        using (var sparse = File.Create(Path.Combine(tree, "sparse.bin")))
+            for (int i = 0; i < 200; i++)
+            {
+                sparse.Position = i * 8192L;
+                sparse.Write(RandomNumberGenerator.GetBytes(4096));
+            }
         Run(Path.Combine(RepositoryRoot(), "stubs", "windows", "make-volume"), $"{Image} 16M {tree}");
 
         var fat = new byte[1 << 20];
@@ -80,6 +88,8 @@ public sealed class VolumeIndexTests(Volumes volumes) : IClassFixture<Volumes>
         Assert.Equal((10_000L, 12_288L), (store.Logical(report), store.Allocated(report)));
         Assert.Equal((300_000L, 303_104L), (store.Logical(clip), store.Allocated(clip)));
         Assert.Equal((5L, 0L), (store.Logical(note), store.Allocated(note)));
+        int sparse = store.ResolveNames(5, ["sparse.bin"]);
+        Assert.Equal((199 * 8192L + 4096, 200 * 4096L), (store.Logical(sparse), store.Allocated(sparse)));
         Assert.Equal(new NodeStore.Rollup(10_005, 12_288, 2, 2), store.RollupOf(docs));
         Assert.True(store.IsDirectory(deep) && !store.IsDirectory(note));
         // ntfs-3g maps root to the Administrators group as owner.
