@@ -40,7 +40,8 @@ public sealed class MachineInfo
             CommitAvailableBytes = (long)memory[4],
             MachineName = Environment.MachineName,
             OperatingSystem = RuntimeInformation.OSDescription,
-            Processor = Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? RuntimeInformation.ProcessArchitecture.ToString(),
+            Processor = Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER")
+                ?? RuntimeInformation.ProcessArchitecture.ToString(),
             Runtime = RuntimeInformation.FrameworkDescription,
             ServerGc = GCSettings.IsServerGC,
         };
@@ -61,8 +62,8 @@ public sealed class MachineInfo
         }
         int cores = 0;
         // Each entry gives its own size at offset 4.
-        for (int at = 0, size; at + 8 <= length && (size = BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(at + 4))) > 0; at += size)
-            cores++;
+        for (int at = 0, size; at + 8 <= length; at += size, cores++)
+            if ((size = BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(at + 4))) <= 0) break;
         return Math.Max(cores, 1);
     }
 }
