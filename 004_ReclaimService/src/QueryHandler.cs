@@ -6,6 +6,7 @@ using System.Security.Principal;
 using Reclaim.Indexer;
 using Reclaim.Indexer.Native;
 using Reclaim.Ipc;
+using WalkFlags = Reclaim.Indexer.Ntfs.RecordFlags;
 
 namespace Reclaim.Service;
 

@@ -82,4 +82,20 @@ public static class Win32
 
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern unsafe bool GetLogicalProcessorInformationEx(int relationship, void* buffer, ref int length);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern uint GetLogicalDrives();
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    internal static extern uint GetDriveTypeW(string root);
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    internal static extern unsafe bool GetVolumeInformationW(string root, char* name, int nameLength, out uint serial,
+        out uint maxComponent, out uint flags, char* filesystem, int filesystemLength);
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    internal static extern bool GetDiskFreeSpaceExW(string root, out long freeToCaller, out long total, out long free);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern unsafe bool K32GetPerformanceInfo(void* information, int length);
 }

@@ -20,6 +20,9 @@ public enum RecordFlags : byte
 
     /// <summary>A walked directory whose whole subtree has been listed, so its roll-up is complete.</summary>
     Settled = 128,
+
+    /// <summary>The name the service's preview rows read <see cref="Settled"/> by.</summary>
+    RollupComplete = Settled,
 }
 
 /// <summary>The volume geometry a parser needs. One per worker; parsers share no context state.</summary>

@@ -2,7 +2,8 @@
  * kernel32.dll.so (the name .NET probes for a DllImport of kernel32.dll) when the build is not on
  * Windows. RECLAIM_VOLUMES ("Z=/abs/z.img;Y=/abs/y.img") maps drive letters to NTFS images: \\.\Z:
  * opens the image read-only, and paths under Z:\ are answered from the image's ntfs-3g mount while it
- * has one. A failure sets errno to the Windows error a device without the feature gives, which is what
+ * has one. What only the file system knows (label, free space, a file's clusters) is read from the
+ * image with libntfs-3g. A failure sets errno to the Windows error a device without the feature gives, which is what
  * Marshal.GetLastPInvokeError reads. Handles are file descriptors. */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -17,9 +18,14 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <sys/sysinfo.h>
+#include <time.h>
 #include <unistd.h>
+#include <ntfs-3g/types.h>
+#include <ntfs-3g/attrib.h>
+#include <ntfs-3g/dir.h>
+#include <ntfs-3g/logging.h>
+#include <ntfs-3g/volume.h>
 
-typedef int BOOL;
 typedef uint16_t WCHAR;
 typedef intptr_t HANDLE;
 #define INVALID_HANDLE ((HANDLE)-1)
@@ -27,8 +33,9 @@ typedef intptr_t HANDLE;
 enum
 {
     ERROR_INVALID_FUNCTION = 1, ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3, ERROR_ACCESS_DENIED = 5,
-    ERROR_NO_MORE_FILES = 18, ERROR_NOT_READY = 21, ERROR_NOT_SUPPORTED = 50, ERROR_INVALID_PARAMETER = 87,
-    ERROR_INSUFFICIENT_BUFFER = 122, ERROR_JOURNAL_NOT_ACTIVE = 1179,
+    ERROR_NO_MORE_FILES = 18, ERROR_NOT_READY = 21, ERROR_HANDLE_EOF = 38, ERROR_NOT_SUPPORTED = 50,
+    ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122, ERROR_MORE_DATA = 234,
+    ERROR_UNRECOGNIZED_VOLUME = 1005, ERROR_JOURNAL_NOT_ACTIVE = 1179,
 };
 
 static int fail(int error)
@@ -114,11 +121,150 @@ HANDLE CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *sec
     return fd;
 }
 
-/* An image has no USN journal, and no device here answers other control codes. */
+/* The image's NTFS volume, read-only through libntfs-3g; errno holds the Windows error when there is none. */
+static ntfs_volume *volume_of(const char *image)
+{
+    ntfs_log_set_handler(ntfs_log_handler_null);
+    ntfs_volume *volume = ntfs_mount(image, NTFS_MNT_RDONLY);
+    if (!volume) errno = ERROR_UNRECOGNIZED_VOLUME;
+    return volume;
+}
+
+/* The volume at a root such as Z:\, or NULL with errno set. */
+static ntfs_volume *volume_at(const WCHAR *root)
+{
+    char image[4096];
+    if (!root || root[1] != ':' || root[0] > 127 || !image_of((char)root[0], image, sizeof image))
+        return errno = ERROR_PATH_NOT_FOUND, NULL;
+    return volume_of(image);
+}
+
+/* FSCTL_GET_RETRIEVAL_POINTERS on a file of a mounted image: its unnamed stream's extents from the
+ * starting VCN, in RETRIEVAL_POINTERS_BUFFER form; a resident stream has none (ERROR_HANDLE_EOF). */
+static BOOL retrieval_pointers(int fd, int64_t start, uint8_t *output, uint32_t length, uint32_t *returned)
+{
+    char link[64], path[4096];
+    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
+    ssize_t size = readlink(link, path, sizeof path - 1);
+    if (size < 0 || length < 32) return fail(ERROR_INVALID_PARAMETER);
+    path[size] = 0;
+
+    FILE *mounts = setmntent("/proc/self/mounts", "r");
+    struct mntent *mount;
+    ntfs_volume *volume = NULL;
+    const char *inside = NULL;
+    while (mounts && !volume && (mount = getmntent(mounts)))
+    {
+        size_t at = strlen(mount->mnt_dir);
+        if (strncmp(path, mount->mnt_dir, at) == 0 && (path[at] == '/' || !path[at]) && (volume = volume_of(mount->mnt_fsname)))
+            inside = path[at] ? path + at : "/";
+    }
+    if (mounts) endmntent(mounts);
+    if (!volume) return fail(ERROR_INVALID_FUNCTION);
+
+    ntfs_inode *inode = ntfs_pathname_to_inode(volume, NULL, inside);
+    ntfs_attr *data = inode ? ntfs_attr_open(inode, AT_DATA, AT_UNNAMED, 0) : NULL;
+    BOOL ok = 0;
+    if (!data || ntfs_attr_map_whole_runlist(data)) errno = ERROR_INVALID_FUNCTION;
+    else if (!NAttrNonResident(data) || !data->rl) errno = ERROR_HANDLE_EOF;
+    else
+    {
+        uint32_t extents = 0, room = (length - 16) / 16;
+        int64_t first = -1;
+        runlist_element *run = data->rl;
+        for (; run->length; run++)
+        {
+            if (run->vcn + run->length <= start) continue;
+            if (extents == room) break;
+            if (first < 0) first = run->vcn < start ? start : run->vcn;
+            int64_t *pair = (int64_t *)(output + 16 + 16 * extents++);
+            pair[0] = run->vcn + run->length;
+            pair[1] = run->lcn < 0 ? -1 : run->lcn + (run->vcn < start ? start - run->vcn : 0);
+        }
+        *(uint32_t *)output = extents;
+        *(int64_t *)(output + 8) = first < 0 ? start : first;
+        *returned = 16 + 16 * extents;
+        ok = run->length ? (errno = ERROR_MORE_DATA, 0) : extents ? 1 : (errno = ERROR_HANDLE_EOF, 0);
+    }
+    int error = errno;
+    if (data) ntfs_attr_close(data);
+    if (inode) ntfs_inode_close(inode);
+    ntfs_umount(volume, 0);
+    return ok ? 1 : fail(error);
+}
+
+/* An image has no USN journal; a file's extents are read from its image; no device here answers
+ * other control codes. */
 BOOL DeviceIoControl(HANDLE device, uint32_t code, void *input, uint32_t inputLength, void *output,
     uint32_t outputLength, uint32_t *returned, void *overlapped)
 {
+    if (code == 0x90073 && input && inputLength >= 8)
+        return retrieval_pointers((int)device, *(int64_t *)input, output, outputLength, returned);
     return fail(code == 0x900F4 || code == 0x900BB ? ERROR_JOURNAL_NOT_ACTIVE : ERROR_INVALID_FUNCTION);
+}
+
+/* The drive letters RECLAIM_VOLUMES maps, each a fixed drive. */
+uint32_t GetLogicalDrives(void)
+{
+    char image[4096];
+    uint32_t letters = 0;
+    for (int i = 0; i < 26; i++)
+        if (image_of((char)('A' + i), image, sizeof image)) letters |= 1u << i;
+    return letters;
+}
+
+uint32_t GetDriveTypeW(const WCHAR *root)
+{
+    char image[4096];
+    return root && root[1] == ':' && root[0] < 128 && image_of((char)root[0], image, sizeof image) ? 3 : 1;
+}
+
+BOOL GetVolumeInformationW(const WCHAR *root, WCHAR *name, uint32_t nameSize, uint32_t *serial, uint32_t *maxComponent,
+    uint32_t *flags, WCHAR *filesystem, uint32_t filesystemSize)
+{
+    ntfs_volume *volume = volume_at(root);
+    if (!volume) return fail(errno);
+    const char *label = volume->vol_name ? volume->vol_name : "";
+    size_t bytes = nameSize ? convert("UTF-16LE", "UTF-8", label, strlen(label), name, (nameSize - 1) * 2) : 0;
+    if (nameSize) name[bytes / 2] = 0;
+    for (uint32_t i = 0; i < filesystemSize; i++)
+        if (!(filesystem[i] = (WCHAR)"NTFS"[i < 4 ? i : 4])) break;
+    *serial = (uint32_t)volume->nr_clusters;
+    *maxComponent = 255;
+    *flags = 0;
+    ntfs_umount(volume, 0);
+    return 1;
+}
+
+BOOL GetDiskFreeSpaceExW(const WCHAR *root, uint64_t *freeToCaller, uint64_t *total, uint64_t *free)
+{
+    ntfs_volume *volume = volume_at(root);
+    if (!volume) return fail(errno);
+    ntfs_volume_get_free_space(volume);
+    *total = (uint64_t)volume->nr_clusters * volume->cluster_size;
+    *free = *freeToCaller = (uint64_t)volume->free_clusters * volume->cluster_size;
+    ntfs_umount(volume, 0);
+    return 1;
+}
+
+BOOL GetDiskFreeSpaceW(const WCHAR *root, uint32_t *sectorsPerCluster, uint32_t *bytesPerSector, uint32_t *freeClusters,
+    uint32_t *totalClusters)
+{
+    ntfs_volume *volume = volume_at(root);
+    if (!volume) return fail(errno);
+    ntfs_volume_get_free_space(volume);
+    *sectorsPerCluster = volume->cluster_size / volume->sector_size;
+    *bytesPerSector = volume->sector_size;
+    *freeClusters = (uint32_t)volume->free_clusters;
+    *totalClusters = (uint32_t)volume->nr_clusters;
+    ntfs_umount(volume, 0);
+    return 1;
+}
+
+/* The kernel's performance counters have no counterpart here. */
+BOOL K32GetPerformanceInfo(void *information, uint32_t length)
+{
+    return fail(ERROR_NOT_SUPPORTED);
 }
 
 static int64_t filetime(struct timespec t)

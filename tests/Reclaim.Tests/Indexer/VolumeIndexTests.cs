@@ -53,7 +53,7 @@ public sealed class Volumes : IDisposable
         Assert.True(process.ExitCode == 0, $"{program} {arguments}: {error}");
     }
 
-    private static string RepositoryRoot()
+    internal static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(folder.FullName, "Reclaim.slnx"))) folder = folder.Parent!;
@@ -61,7 +61,7 @@ public sealed class Volumes : IDisposable
     }
 
     [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
+    internal static extern int setenv(string name, string value, int overwrite);
 
     public void Dispose() => Directory.Delete(Folder, true);
 }
