@@ -7,15 +7,15 @@ namespace Reclaim.App
     /// </summary>
     [JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonSerializable(typeof(global::Reclaim.Ipc.Entitlement.Statement))]
-    [JsonSerializable(typeof(global::Licence.RedeemRequest))]
-    [JsonSerializable(typeof(global::Licence.RedeemAnswer))]
-    [JsonSerializable(typeof(global::Licence.SeatsRequest))]
-    [JsonSerializable(typeof(global::Licence.SeatsAnswer))]
-    [JsonSerializable(typeof(global::Licence.ReleaseRequest))]
-    [JsonSerializable(typeof(global::Licence.ReleaseAnswer))]
-    [JsonSerializable(typeof(global::Licence.SeatNameRequest))]
-    [JsonSerializable(typeof(global::Licence.SeatNameAnswer))]
-    [JsonSerializable(typeof(global::Licence.OfferAnswer))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.RedeemRequest))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.RedeemAnswer))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.SeatsRequest))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.SeatsAnswer))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.ReleaseRequest))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.ReleaseAnswer))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.SeatNameRequest))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.SeatNameAnswer))]
+    [JsonSerializable(typeof(global::Reclaim.App.Licence.OfferAnswer))]
     internal sealed partial class LicenceJson : JsonSerializerContext
     {
     }

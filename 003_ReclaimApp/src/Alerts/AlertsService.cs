@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Reclaim.App.Alerts
+namespace Reclaim.App.AlertsService
 {
     /// <summary>Response from the alert service: whether the test email was sent, plus outcome and note.</summary>
     public sealed record TestAnswer(
