@@ -19,6 +19,8 @@ static class Home
     [ModuleInitializer]
     internal static void Prepare()
     {
+        // On Windows LocalApplicationData is the user's own, whatever the environment says.
+        if (OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("These tests would use the real %LOCALAPPDATA%.");
         Directory.CreateDirectory(Local(""));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Folder, true); } catch (IOException) { } };

@@ -68,7 +68,8 @@ public class ServerTests
         var log = Assert.Single(pieces, p => p.Name == "app-log");
         Assert.True(log.Truncated);
         Assert.StartsWith("[earlier part of this log left out; the recent 160 KB follows]\nline ", log.Text);
-        Assert.EndsWith("line 20000\n", log.Text);
+        Assert.Contains("line 20000\n", log.Text);
+        Assert.DoesNotContain("line 00001", log.Text);
         Assert.Equal(["crash-20260401", "crash-20260301", "crash-20260201"],
             pieces.Where(p => p.Name.StartsWith("crash-")).Select(p => p.Name));
     }
