@@ -14,6 +14,7 @@ public static class Program
     public static WebApplication Start(string[] args)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
+        if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         Updates.Latest = app.Configuration["latest"];
