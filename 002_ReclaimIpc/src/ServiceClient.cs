@@ -252,7 +252,9 @@ public sealed class ServiceClient : IDisposable
         {
             var node = p.ReadInt32();
             var path = Text(ref p);
-            var entry = new EntryDto(node, Path.GetFileName(path.TrimEnd('\\')), p.ReadInt64(), p.ReadInt64(), 0, p.ReadInt32(), 0,
+            // The service's paths are Windows paths, whatever runs this.
+            var name = path.TrimEnd('\\');
+            var entry = new EntryDto(node, name[(name.LastIndexOf('\\') + 1)..], p.ReadInt64(), p.ReadInt64(), 0, p.ReadInt32(), 0,
                 p.ReadInt64(), p.ReadInt64(), p.ReadInt64(), EntryFlags.IsDirectory);
             return new OwnerPlace(path, entry);
         });

@@ -1,7 +1,8 @@
 // Stand-in for the Windows host: .NET's Windows-only pipe-security API, compiled into the
 // assemblies that call it only when the build is not on Windows. The access rules are kept, and
 // a pipe that only the current user may open is created current-user-only; any other is an
-// ordinary pipe.
+// ordinary pipe. A Windows pipe goes with its process, where the socket behind one here stays: so
+// a first instance is refused only while a server still answers on the name.
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -28,6 +29,12 @@ internal static class NamedPipeServerStreamAcl
     public static NamedPipeServerStream Create(string pipeName, PipeDirection direction, int maxNumberOfServerInstances,
         PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize, PipeSecurity? pipeSecurity)
     {
+        if ((options & PipeOptions.FirstPipeInstance) != 0)
+        {
+            using var probe = new NamedPipeClientStream(".", pipeName);
+            try { probe.Connect(100); } catch (TimeoutException) { options &= ~PipeOptions.FirstPipeInstance; }
+            if (probe.IsConnected) throw new UnauthorizedAccessException($"The pipe {pipeName} is in use.");
+        }
         using var self = WindowsIdentity.GetCurrent();
         if (pipeSecurity is { Rules.Count: > 0 } && pipeSecurity.Rules.All(r => r.IdentityReference.Value == self.User!.Value))
             options |= PipeOptions.CurrentUserOnly;
