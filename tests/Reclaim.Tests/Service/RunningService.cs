@@ -8,6 +8,12 @@ using Reclaim.Tests.Indexer;
 
 namespace Reclaim.Tests.Service;
 
+[CollectionDefinition(Name)]
+public sealed class OnAnImage : ICollectionFixture<RunningService>
+{
+    public const string Name = "a service on an image";
+}
+
 /// <summary>
 /// A service host running in this process on W:, an image made by make-volume and mounted read-only,
 /// so that the stand-in can also answer for files by their paths.
@@ -17,6 +23,7 @@ public sealed class RunningService : IDisposable
     public const char Drive = 'W';
     public static readonly byte[] Copy = RandomNumberGenerator.GetBytes(100_000);
     public readonly string Folder = Directory.CreateTempSubdirectory("reclaim-service-").FullName;
+    public readonly string Image;
     private readonly string _mount;
     private readonly CancellationTokenSource _stopping = new();
     private readonly ServiceLog _log;
@@ -42,11 +49,11 @@ public sealed class RunningService : IDisposable
         File.SetLastWriteTimeUtc(Path.Combine(tree, "old", "ancient.txt"), longAgo);
         Directory.SetLastWriteTimeUtc(Path.Combine(tree, "old"), longAgo);
 
-        var image = Path.Combine(Folder, "w.img");
-        Volumes.Run(Path.Combine(Volumes.RepositoryRoot(), "stubs", "windows", "make-volume"), $"{image} 16M {tree}");
+        Image = Path.Combine(Folder, "w.img");
+        Volumes.Run(Path.Combine(Volumes.RepositoryRoot(), "stubs", "windows", "make-volume"), $"{Image} 16M {tree}");
         _mount = Directory.CreateDirectory(Path.Combine(Folder, "mount")).FullName;
-        Volumes.Run("ntfs-3g", $"-o ro {image} {_mount}");
-        Volumes.setenv("RECLAIM_VOLUMES", $"{Drive}={image}", 1);
+        Volumes.Run("ntfs-3g", $"-o ro {Image} {_mount}");
+        Volumes.setenv("RECLAIM_VOLUMES", $"{Drive}={Image}", 1);
 
         _log = new ServiceLog(Folder, "service.log");
         _host = new ServiceHost(_log, [], userMode: false).RunAsync(_stopping.Token);

@@ -4,17 +4,18 @@ using Reclaim.Ipc;
 namespace Reclaim.Tests.Service;
 
 /// <summary>Each job of the service, asked through <see cref="ServiceClient"/> over the real pipe.</summary>
-public sealed class ServiceJobTests(RunningService service) : IClassFixture<RunningService>
+[Collection(OnAnImage.Name)]
+public sealed class ServiceJobTests
 {
     private const char W = RunningService.Drive;
 
-    private static async Task<(ServiceClient Client, StatusResult Status)> ReadyAsync()
+    internal static async Task<(ServiceClient Client, StatusResult Status)> ReadyAsync()
     {
         var client = await ServiceClient.ConnectAsync(5_000);
         return (client, await RunningService.ReadyAsync(client));
     }
 
-    private static async Task<EntryDto> ChildAsync(ServiceClient client, int folder, string name)
+    internal static async Task<EntryDto> ChildAsync(ServiceClient client, int folder, string name)
         => (await client.GetChildrenAsync(W, folder, SortBy.Name, false, 0, 100)).Entries.Single(e => e.Name == name);
 
     [Fact]
@@ -200,6 +201,28 @@ public sealed class ServiceJobTests(RunningService service) : IClassFixture<Runn
         var after = await RunningService.ReadyAsync(client);
         Assert.Equal(before.Files, after.Files);
         Assert.True(after.LastSyncUtc > before.LastSyncUtc);
+    }
+
+    [Fact]
+    public async Task Serves_the_user_alone_walking_the_volume_in_user_mode()
+    {
+        using var stopping = new CancellationTokenSource();
+        using var log = new Reclaim.Service.ServiceLog(Path.GetTempPath(), $"reclaim-user-{Guid.NewGuid():N}.log");
+        var host = new Reclaim.Service.ServiceHost(log, [], userMode: true).RunAsync(stopping.Token);
+        try
+        {
+            using var client = await ServiceClient.ConnectAsync(5_000, userMode: true);
+            var status = await RunningService.ReadyAsync(client);
+            Assert.Equal(IndexState.Stale, status.State);
+            var names = (await client.GetChildrenAsync(W, 5, SortBy.Name, false, 0, 100)).Entries.Select(e => e.Name);
+            Assert.Equal(["app", "docs", "empty", "media", "old"], names.Where(n => !n.StartsWith('$')));
+        }
+        finally
+        {
+            stopping.Cancel();
+            await host;
+            File.Delete(log.Path!);
+        }
     }
 
     [Fact]
