@@ -1,7 +1,8 @@
 // Stand-in for the HTTP services the window calls at RECLAIM_API_URL: the licensing server,
-// updates, compare-PCs, alerts, support and telemetry, each in its own file here. It serves on
-// 127.0.0.1 only, keeps what it is sent in memory, and knows of no licence: the licensing
-// stand-in refuses every code, so no PC here holds a seat.
+// updates, compare-PCs, alerts, support and telemetry, and the fleet console the command-line
+// tool posts to, each in its own file here. It serves on 127.0.0.1 only, keeps what it is sent in
+// memory, and knows of no licence: the licensing stand-in refuses every code, so no PC here holds
+// a seat.
 //   dotnet run --project stubs/api -- --urls http://127.0.0.1:5080 [--latest 1.2.0]
 namespace Reclaim.Api.StandIn;
 
@@ -24,6 +25,7 @@ public static class Program
         Alerts.Map(app);
         Support.Map(app);
         Telemetry.Map(app);
+        Fleet.Map(app);
         app.Start();
         return app;
     }
