@@ -32,6 +32,14 @@ public sealed class ServiceRuleTests(RunningService service)
     }
 
     [Fact]
+    public async Task A_second_service_on_the_same_pipe_is_refused()
+    {
+        using var log = new ServiceLog(service.Folder, "second.log");
+        var second = new ServiceHost(log, [], userMode: false).RunAsync(CancellationToken.None);
+        Assert.Contains("already in use", (await Assert.ThrowsAsync<InvalidOperationException>(() => second)).Message);
+    }
+
+    [Fact]
     public async Task A_path_resolves_to_the_node_its_file_reference_names()
     {
         // What ResolvePath asks of the disk under the caller's token: the record number in the low
