@@ -104,9 +104,11 @@ public sealed class App : Application, IXamlMetadataProvider
         if (Settings.Telemetry) _ = Telemetry.ReportCrashAsync(report);
     }
 
-    public IXamlType GetXamlType(Type type) => _controls.GetXamlType(type);
+    public IXamlType GetXamlType(Type type) => ElementType.For(type.FullName ?? "", _controls.GetXamlType) ?? _controls.GetXamlType(type);
 
-    public IXamlType GetXamlType(string fullName) => _controls.GetXamlType(fullName);
+    /// <summary>The controls' types, and the two elements of this program's own that the window's
+    /// item templates name.</summary>
+    public IXamlType GetXamlType(string fullName) => ElementType.For(fullName, _controls.GetXamlType) ?? _controls.GetXamlType(fullName);
 
     public XmlnsDefinition[] GetXmlnsDefinitions() => _controls.GetXmlnsDefinitions();
 }

@@ -20,8 +20,6 @@ using FocusState = Microsoft.UI.Xaml.FocusState;
 using Margin = Microsoft.UI.Xaml.Thickness;
 using Orientation = Microsoft.UI.Xaml.Controls.Orientation;
 using Reclaim.Ipc;
-using static Reclaim.App.Diag;
-using static Reclaim.App.Tip;
 
 namespace Reclaim.App;
 
@@ -228,7 +226,7 @@ public sealed partial class MainWindow : Window
             // box would also paste. The task is deliberately not awaited because the handler must
             // return synchronously.
             e.Handled = true;
-            _ = PasteAsync(view, picked, files);
+            _ = PasteAttachmentsAsync(view, files, picked);
         };
     }
 

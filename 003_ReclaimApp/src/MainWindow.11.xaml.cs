@@ -114,19 +114,19 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 break;
             // Template buttons on duplicate groups and staged batches
             case 14:
-                ((HyperlinkButton)target).Click += OnDuplicateCopyClicked;
+                ((HyperlinkButton)target).Click += OnRequireProClick;
                 break;
             case 17:
-                ((HyperlinkButton)target).Click += OnStageExtraCopies;
+                ((HyperlinkButton)target).Click += OnStageDuplicatesClick;
                 break;
             case 18:
-                ((HyperlinkButton)target).Click += OnLinkExtraCopies;
+                ((HyperlinkButton)target).Click += Duplicates_Click;
                 break;
             case 22:
-                ((HyperlinkButton)target).Click += OnRestoreBatch;
+                ((HyperlinkButton)target).Click += OnRestoreClicked;
                 break;
             case 23:
-                ((HyperlinkButton)target).Click += OnPurgeBatch;
+                ((HyperlinkButton)target).Click += DeleteQuarantine_Click;
                 break;
             case 29:
                 ((HyperlinkButton)target).Click += OnUnstageClicked;
@@ -159,7 +159,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 KeepCurrentButton = (HyperlinkButton)target;
                 // Store the field before subscribing, so the field is already set when the handler
                 // first runs.
-                KeepCurrentButton.Click += OnKeepCurrentClicked;
+                KeepCurrentButton.Click += (_, _) => OfferJournal();
                 break;
             case 60:
                 CountsText = (TextBlock)target;
@@ -311,14 +311,14 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 break;
             case 106:
                 MeasureItem = (MenuFlyoutItem)target;
-                MeasureItem.Click += OnMeasureOnDiskClicked;
+                MeasureItem.Click += MeasureCurrent_Click;
                 break;
             case 107:
                 SteamItem = (MenuFlyoutItem)target;
                 SteamItem.Click += OnUninstallThroughSteamClicked;
                 break;
             case 108:
-                ((MenuFlyoutItem)target).Click += OnRefreshRowsClicked;
+                ((MenuFlyoutItem)target).Click += OnRefreshVisibleClicked;
                 break;
             // A tree row
             case 111:
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // The rail's finding buttons and volume buttons are templated as well, so they are not
             // kept in fields.
             case 149:
-                ((Button)target).Click += OnRailFindingClicked;
+                ((Button)target).Click += OnProjectClicked;
                 break;
             case 155:
                 ((Button)target).Click += OnVolumeClicked;
@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 break;
             case 171:
                 TimeLapseItem = (MenuFlyoutItem)target;
-                TimeLapseItem.Click += OnTimeLapseClicked;
+                TimeLapseItem.Click += Lapse;
                 break;
             case 172:
                 RulesItem = (MenuFlyoutItem)target;
@@ -421,7 +421,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 break;
             case 173:
                 ComparePcsItem = (MenuFlyoutItem)target;
-                ComparePcsItem.Click += OnComparePcsClicked;
+                ComparePcsItem.Click += (_, _) => ShowCompare();
                 break;
             // This menu entry shares OnDuplicatesClicked with DuplicatesButton (case 80). That
             // handler therefore has to work for both a Button sender and a MenuFlyoutItem sender.
@@ -430,7 +430,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 break;
             case 175:
                 FindSimilarMediaItem = (MenuFlyoutItem)target;
-                FindSimilarMediaItem.Click += OnSimilarMediaClicked;
+                FindSimilarMediaItem.Click += (_, _) => FindSimilarMedia();
                 break;
             // The three export formats share one handler
             case 176:
@@ -438,49 +438,49 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // apart from the clicked item itself.
             case 177:
             case 178:
-                ((MenuFlyoutItem)target).Click += OnExportClicked;
+                ((MenuFlyoutItem)target).Click += OnExportClick;
                 break;
             // Logical and allocated share OnMeasureClicked, so the handler has to check which
             // radio item raised the Click.
             case 179:
                 LogicalItem = (RadioMenuFlyoutItem)target;
-                LogicalItem.Click += OnMeasureClicked;
+                LogicalItem.Click += Measure_Click;
                 break;
             case 180:
                 AllocatedItem = (RadioMenuFlyoutItem)target;
-                AllocatedItem.Click += OnMeasureClicked;
+                AllocatedItem.Click += Measure_Click;
                 break;
             // The three view modes share OnViewClicked, and the handler distinguishes them by
             // sender.
             case 181:
                 ViewBasic = (RadioMenuFlyoutItem)target;
-                ViewBasic.Click += OnViewClicked;
+                ViewBasic.Click += OnViewTabClick;
                 break;
             case 182:
                 ViewTree = (RadioMenuFlyoutItem)target;
-                ViewTree.Click += OnViewClicked;
+                ViewTree.Click += OnViewTabClick;
                 break;
             case 183:
                 ViewBoth = (RadioMenuFlyoutItem)target;
-                ViewBoth.Click += OnViewClicked;
+                ViewBoth.Click += OnViewTabClick;
                 break;
             // The four sort orders share OnSortClicked and are told apart by sender, in the same
             // way as the view modes.
             case 184:
                 SortLargest = (RadioMenuFlyoutItem)target;
-                SortLargest.Click += OnSortClicked;
+                SortLargest.Click += OnSortClick;
                 break;
             case 185:
                 SortFiles = (RadioMenuFlyoutItem)target;
-                SortFiles.Click += OnSortClicked;
+                SortFiles.Click += OnSortClick;
                 break;
             case 186:
                 SortName = (RadioMenuFlyoutItem)target;
-                SortName.Click += OnSortClicked;
+                SortName.Click += OnSortClick;
                 break;
             case 187:
                 SortRecent = (RadioMenuFlyoutItem)target;
-                SortRecent.Click += OnSortClicked;
+                SortRecent.Click += OnSortClick;
                 break;
             // TextChanged fires on every edit, including text set from code, so OnFilterChanged
             // runs for each keystroke.

@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
     /// Builds the strip of files to attach. It validates as well as holds,
     /// so a refusal to add is never the same thing as an empty list.
     /// </summary>
-    private sealed class PickedFiles
+    private sealed partial class PickedFiles
     {
         public readonly System.Collections.Generic.List<(string Name, byte[] Bytes, string ContentType)> Items = new();
         public readonly StackPanel Strip = new() { Spacing = 4, Margin = new Thickness(0, 6, 0, 0) };

@@ -11,121 +11,68 @@ namespace Reclaim.App;
 
 public sealed partial class MainWindow : Window
 {
-    async void Compare(object s, RoutedEventArgs e)
+    /// <summary>Fills the choice of listings, in the order of <paramref name="heads"/>, which it refills.</summary>
+    async Task LoadListings(ComboBox pick, TextBlock pickNote, List<Pcs.ListingHead> heads)
     {
-        // With no stored comparison date, today is used to preselect the start.
-        var at = _compareTo ?? DateTime.Now;
-        var days = await History.StampsAsync(_drive);
-        var from = new ComboBox { Width = 200 };
-        foreach (var d in days) from.Items.Add(d.ToString("D"));
-        // Without history the list holds only the "now" item and nothing is selected.
-        if (days.Count == 0) from.Items.Add(Get("Compare.Now"));
-        else from.SelectedIndex = Math.Max(0, days.FindIndex(d => d.Date == at.Date));
-
-        var to = new ComboBox { Width = 200 };
-        var later = new List<DateTime>();
-
-        void UpdateTo()
-        {
-            var start = days[Math.Max(0, from.SelectedIndex)];
-            // Only stamps strictly after the chosen start are offered, so the range can never run
-            // backwards.
-            later = days.Where(d => d > start).ToList();
-            to.Items.Clear();
-            to.Items.Add(Get("Compare.Now"));
-            foreach (var d in later) to.Items.Add(d.ToString("D"));
-            var end = _compareTo;
-            // The match is on calendar date only, since stamps carry a time of day.
-            var pick = end == null ? -1 : later.FindIndex(d => d.Date == end.Value.Date);
-            // Slot 0 of the "to" list is always the "now" item, so a match in `later` sits one
-            // slot further down. With no stored end date, or none after the start, it falls back
-            // to now.
-            to.SelectedIndex = pick >= 0 ? pick + 1 : 0;
-        }
-        from.SelectionChanged += (a, r) => UpdateTo();
-        UpdateTo();
+        var answer = await Pcs.ListingsAsync();
+        heads.Clear();
+        heads.AddRange(answer?.Listings ?? []);
+        pick.Items.Clear();
+        foreach (var head in heads)
+            pick.Items.Add($"{head.Pc}  ·  {head.Path}  ·  {Format.Bytes(head.TotalBytes)}  ·  {head.TakenUtc.ToLocalTime():d MMM yyyy HH:mm}{(head.Mine ? "  " + Get("Pcs.ThisPc") : "")}");
+        // A null answer means the listing service could not be reached, which is shown
+        // differently from an empty reply.
+        pick.PlaceholderText = heads.Count == 0 ? Get(answer == null ? "Pcs.Offline" : "Pcs.Nothing") : Get("Pcs.Choose");
+        pickNote.Text = heads.Count == 0 ? Get("Pcs.NothingWhy") : Get("Pcs.Ready", heads.Count);
+        pick.IsEnabled = heads.Count > 0;
     }
 
-    async void ComparePcs(int hereNode, string herePath)
+    /// <summary>Publishes this PC's listing of a folder, one level deep, for other PCs to compare against.</summary>
+    async Task PublishHere(string herePath, int hereNode, Button publish, TextBlock published)
     {
-        var heads = new List<Pcs.ListingHead>();
-        var pick = new ComboBox { Width = 420, IsEnabled = false };
-        var pickNote = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.75 };
-        var publish = new Button { Content = Get("Pcs.Publish") };
-        var published = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
-
-        async Task Refresh()
+        publish.IsEnabled = false;
+        published.Visibility = Visibility.Visible;
+        published.Text = Get("Pcs.Publishing");
+        try
         {
-            var answer = await Pcs.ListingsAsync();
-            heads = answer?.Listings ?? new List<Pcs.ListingHead>();
-            pick.Items.Clear();
-            foreach (var head in heads)
-                pick.Items.Add($"{head.Pc}  ·  {head.Path}  ·  {Format.Bytes(head.TotalBytes)}  ·  {head.TakenUtc.ToLocalTime():d MMM yyyy HH:mm}{(head.Mine ? "  " + Get("Pcs.ThisPc") : "")}");
-            // A null answer means the listing service could not be reached, which is shown
-            // differently from an empty reply.
-            pick.PlaceholderText = heads.Count == 0 ? Get(answer == null ? "Pcs.Offline" : "Pcs.Nothing") : Get("Pcs.Choose");
-            pickNote.Text = heads.Count == 0 ? Get("Pcs.NothingWhy") : Get("Pcs.Ready", heads.Count);
-            pick.IsEnabled = heads.Count > 0;
+            var entries = new List<Pcs.Entry>();
+            var offset = 0;
+            while (true)
+            {
+                var page = await _client.GetChildrenAsync(_drive, hereNode, Reclaim.Ipc.SortBy.Size, true, offset, PageSize, default);
+                foreach (var f in page.Entries)
+                    if ((f.Flags & Reclaim.Ipc.EntryFlags.Link) == 0)
+                        entries.Add(new Pcs.Entry(f.Name, f.Allocated, f.Files, (f.Flags & Reclaim.Ipc.EntryFlags.Folder) != 0));
+                // Paging stops once the total is reached, on an empty page (so a short count
+                // can't loop forever), or at 4096 kept entries. The cap is checked only after
+                // a whole page is added, so the list can run past 4096 by up to one page.
+                if (offset + page.Entries.Count >= page.Total || page.Entries.Count == 0 || entries.Count >= 4096) break;
+                offset += PageSize;
+            }
+            var outcome = await Pcs.PublishAsync(herePath, entries);
+            App.Note($"Compare: published {herePath} ({entries.Count} entries): {outcome.Note}");
+            // The "not-pro" note gets its own message, and every other failure shares a
+            // generic one.
+            published.Text = outcome.Ok
+                ? Get("Pcs.Published", entries.Count)
+                : Get(outcome.Note == "not-pro" ? "Pcs.NotSeated" : "Pcs.PublishFailed");
         }
-
-        publish.Click += async (_, _) =>
+        catch (Exception ex)
         {
-            publish.IsEnabled = false;
-            published.Visibility = Visibility.Visible;
-            published.Text = Get("Pcs.Publishing");
-            try
-            {
-                var entries = new List<Pcs.Entry>();
-                var offset = 0;
-                while (true)
-                {
-                    var page = await _client.GetChildrenAsync(_drive, hereNode, Reclaim.Ipc.SortBy.Size, true, offset, PageSize, default);
-                    foreach (var f in page.Entries)
-                        if ((f.Flags & Reclaim.Ipc.EntryFlags.Link) == 0)
-                            entries.Add(new Pcs.Entry(f.Name, f.Allocated, f.Files, (f.Flags & Reclaim.Ipc.EntryFlags.Folder) != 0));
-                    // Paging stops once the total is reached, on an empty page (so a short count
-                    // can't loop forever), or at 4096 kept entries. The cap is checked only after
-                    // a whole page is added, so the list can run past 4096 by up to one page.
-                    if (offset + page.Entries.Count >= page.Total || page.Entries.Count == 0 || entries.Count >= 4096) break;
-                    offset += PageSize;
-                }
-                var outcome = await Pcs.PublishAsync(herePath, entries);
-                App.Note($"Compare: published {herePath} ({entries.Count} entries): {outcome.Note}");
-                // The "not-pro" note gets its own message, and every other failure shares a
-                // generic one.
-                published.Text = outcome.Ok
-                    ? Get("Pcs.Published", entries.Count)
-                    : Get(outcome.Note == "not-pro" ? "Pcs.NotSeated" : "Pcs.PublishFailed");
-                if (outcome.Ok) await Refresh();
-            }
-            catch (Exception ex)
-            {
-                published.Text = ex.Message;
-            }
-            // This runs after both success and failure, so publishing can always be retried.
-            publish.IsEnabled = true;
-        };
-
-        var panel = new StackPanel { Spacing = 8 };
-        panel.Children.Add(pick);
-        panel.Children.Add(pickNote);
-        panel.Children.Add(publish);
-        panel.Children.Add(published);
-        var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Content = panel, CloseButtonText = Get("Pcs.Close") };
-        // Listings are fetched only once the dialog is open, so the combo box exists in the visual
-        // tree when it fills.
-        dialog.Opened += async (_, _) => await Refresh();
-        await dialog.ShowAsync();
+            published.Text = ex.Message;
+        }
+        // This runs after both success and failure, so publishing can always be retried.
+        publish.IsEnabled = true;
     }
 
     void Lapse(object s, RoutedEventArgs e)
     {
         var drive = _drive;
-        var days = History.Stamps(drive);
+        var days = History.Available(drive);
         // Replaying history needs at least two stamps, and the slider range is 0 to Count - 1.
         if (days.Count < 2)
         {
-            ShowMap(Get(days.Count == 0 ? "Lapse.None" : "Lapse.One", drive, days.Count));
+            Say(Get(days.Count == 0 ? "Lapse.None" : "Lapse.One", drive, days.Count));
             return;
         }
         var snapshots = new Dictionary<int, MapTile?>();
@@ -254,6 +201,8 @@ public sealed partial class MainWindow : Window
             list.Children.Add(grid);
             remove.Click += (_, _) => { rows.Remove(entry); list.Children.Remove(grid); };
         }
+
+        foreach (var rule in Rules.All) AddRow(rule);
 
         var action = new DropDownButton { Content = Get("Rules.Preset"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
         var menu = new MenuFlyout();

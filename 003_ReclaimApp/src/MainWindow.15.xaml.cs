@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         public string Placement = "";
         public UIElement Rows = null!;
         public ContentDialog Dialog = null!;
-        public TextBlock Body = null!;
+        public StackPanel Body = null!;
         public CancellationTokenSource Waiting = null!;
         public string? Opened;
 

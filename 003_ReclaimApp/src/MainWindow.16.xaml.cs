@@ -249,7 +249,7 @@ public sealed partial class MainWindow : Window
         Say(Str.Get("Journal.Creating", drive));
         App.Note($"Creating a {Format.Bytes(size)} change journal on {drive}:");
         // Creating the journal waits on an elevation prompt, so it runs off the UI thread.
-        var code = await Task.Run(() => CreateJournalElevated(drive, size));
+        var code = await Task.Run(() => CreateJournal(drive, size));
         // Declining the consent prompt counts as a choice, not a failure, so nothing is logged.
         if (code == ConsentDeclined)
         {

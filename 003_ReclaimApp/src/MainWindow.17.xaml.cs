@@ -84,7 +84,7 @@ public sealed partial class MainWindow
 
     private async void Measure_Click(object sender, RoutedEventArgs e)
     {
-        var physical = (sender as FrameworkElement)?.Tag as string == "logical";
+        var physical = (sender as FrameworkElement)?.Tag as string != "logical";
         await SetMeasureAsync(physical ? Measure.Physical : Measure.Logical);
     }
 
@@ -163,7 +163,7 @@ public sealed partial class MainWindow
         }
 
         // Only this purge runs off the UI thread; no busy state is shown while it runs.
-        var failed = await Task.Run(() => _client!.PurgeQuarantine(folder));
+        var failed = await Task.Run(() => Quarantine.Purge(batch));
         App.Note($"Purged quarantine batch {batch.Folder} ({batch.Items.Count} items, {batch.Amount}), {failed.Count} failed");
 
         // The views are refreshed before failures are reported, so the lists already match the

@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
         if (batch is null) return;
         // Putting files back touches the disk, so it runs off the UI thread; failures are
         // collected rather than thrown.
-        var failures = await Task.Run(() => Quarantine.Put(batch));
+        var failures = await Task.Run(() => Quarantine.Restore(batch));
         App.Note($"Restored quarantine batch {batch.Folder} ({batch.Items.Count} items), {failures.Count} failed");
         // The batch leaves the list even when some items failed, so the partly restored batch is
         // not offered again.

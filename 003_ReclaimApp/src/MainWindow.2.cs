@@ -8,8 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Reclaim.Ipc;
 using static Reclaim.App.FrameworkAndIpc;
-using static Reclaim.App.TextAndSystem;
-using static Reclaim.App.Visuals;
 
 namespace Reclaim.App;
 
@@ -57,11 +55,7 @@ public sealed partial class MainWindow
         var picked = new PickedFiles();
         var attachRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var browse = new Button { Content = Str.Get("Contact.Attach") };
-        browse.Click += async (_, _) =>
-        {
-            string[]? chosen = await PickAttachmentsAsync();
-            if (chosen is not null) await AddAttachmentsAsync(picked, chosen);
-        };
+        browse.Click += async (_, _) => await PickFilesAsync(picked);
         attachRow.Children.Add(browse);
         attachRow.Children.Add(new TextBlock
         {
@@ -126,7 +120,7 @@ public sealed partial class MainWindow
                 await Support.SaveUnsentAsync(text);
                 reply.IsEnabled = true;
                 d.IsPrimaryButtonEnabled = true; d.CloseButtonText = Str.Get("Settings.Done");
-                await MessageAsync(Str.Get("Support.ClosedTitle"), Str.Get("Support.ClosedBody"));
+                await Tell(Str.Get("Support.ClosedTitle"), Str.Get("Support.ClosedBody"));
             }
             else if (r["ok"]?.GetValue<bool>() == true)
             {

@@ -6,8 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Reclaim.App.Docs;
-using Reclaim.Cleaner;
 using Reclaim.Ipc;
 using Windows.Graphics;
 using Windows.System;

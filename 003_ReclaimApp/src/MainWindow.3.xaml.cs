@@ -228,8 +228,8 @@ public sealed partial class MainWindow : Window
             var timer = Stopwatch.StartNew();
             // Size is listed largest first, and every other sort is ascending. Only the first page
             // is fetched.
-            var result = await _client.GetChildrenAsync(node.Drive, node.NodeId, _sort, ascending: _sort != SortBy.Size,
-                offset: 0, limit: PageSize);
+            var result = await _client.GetChildrenAsync(node.Drive, node.NodeId, _sort, descending: _sort == SortBy.Size,
+                offset: 0, count: PageSize);
             timer.Stop();
             // Logged only while the volume is still being read.
             if (!_indexReady)
@@ -611,12 +611,12 @@ public sealed partial class MainWindow : Window
                 Status(Str.Get("Status.NotLoaded"), "RcInk3",
                     Str.Get("Status.Released.Counts"), Str.Get("Status.Released.Sync"), string.Empty,
                     Str.Get("Status.Hint.NotLoaded"), Str.Get("Status.Hint.Counts.NotLoaded"));
-                OfferJournal(allow: false);
+                OfferJournal(snapshot: false);
                 return;
             }
 
             var live = status.State == IndexState.Live;
-            OfferJournal(allow: !live && !WalkedAsUser);
+            OfferJournal(snapshot: !live && !WalkedAsUser);
             // Space the tree counts beyond what the volume uses is reported as shared.
             var sharedNote = string.Empty;
             var sharedTip = string.Empty;

@@ -291,13 +291,13 @@ public sealed partial class MainWindow : Window
             // through to the search below.
             case "folder" when view.Drive is >= 'A' and <= 'Z':
                 if (char.ToUpperInvariant(_drive) != char.ToUpperInvariant(view.Drive))
-                    await SelectDriveAsync(view.Drive);
+                    await OpenVolumeAsync(view.Drive);
                 // An argument without a backslash cannot be a path, so the drive's top level is
                 // shown instead.
                 if (view.Argument.Contains('\\'))
-                    await DrillIntoAsync(5, view.Argument);
+                    await RevealAsync(view.Argument);
                 else
-                    await ShowDriveAsync();
+                    await ScopeToAsync(-1, $"{_drive}:\\");
                 break;
             // An argument that does not parse as a Category also falls to the search case.
             case "category" when Enum.TryParse(view.Argument, true, out Category category):
@@ -307,29 +307,8 @@ public sealed partial class MainWindow : Window
                 await ShowGrewAsync();
                 break;
             default:
-                await RunSearchAsync(view.Argument);
+                FilterBox.Text = view.Argument;
                 break;
-        }
-    }
-
-    private async void OnSavedViewRightTapped(object sender, RightTappedRoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: SavedView view }) return;
-        e.Handled = true;
-        var dialog = new ContentDialog
-        {
-            XamlRoot = Root.XamlRoot,
-            Title = Str.Get("Dlg.RemoveView"),
-            Content = Str.Get("Dlg.RemoveViewBody", view.Name),
-            PrimaryButtonText = Str.Get("Btn.Remove"),
-            CloseButtonText = Str.Get("Btn.Cancel"),
-            DefaultButton = ContentDialogButton.Close,
-            RequestedTheme = Root.RequestedTheme,
-        };
-        if (await ShowDialogAsync(dialog) == ContentDialogResult.Primary)
-        {
-            SavedViews.Remove(view);
-            PaintRails();
         }
     }
 

@@ -6,7 +6,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Reclaim.App.Models;
 using Reclaim.Ipc;
 using WinRT.Interop;
 
@@ -55,14 +54,14 @@ public sealed partial class MainWindow : Window
             // The 64 MiB floor here must match the floor quoted in the no-growth message and the
             // search note below, or the text would misstate what was left out.
             var growers = await _client.CategoryAsync(drive, Category.Grew,
-                                                      floor: 64L * 1024 * 1024, timeoutMs: 4000);
+                                                      floor: 64L * 1024 * 1024, take: 4000);
             // The drive can change while the service call is awaited; a result for a drive no
             // longer shown is dropped rather than painted over the current one.
             if (drive != _drive) return;
 
             var grown = Grown(growers, baseline, FolderNode.Until);
 
-            _grewBytes = grown.Sum(g => g.grew);
+            _grewBytes = grown.Sum(g => g.Since);
             _grewCount = grown.Count;
             PaintRails();
 
@@ -74,8 +73,8 @@ public sealed partial class MainWindow : Window
             }
 
             // Bars are relative to the grown folders themselves, measured against the index.
-            var total = Math.Max(grown.Sum(g => FolderNode.MeasureOf(g.hit.Entry)), 1L);
-            var rows = grown.Select(g => new FolderNode(drive, g.hit.Entry.NodeId, g.hit.Path, g.hit.Entry, total)).ToList();
+            var total = Math.Max(grown.Sum(g => FolderNode.MeasureOf(g.Hit.Entry)), 1L);
+            var rows = grown.Select(g => new FolderNode(drive, g.Hit.Entry.NodeId, g.Hit.Path, g.Hit.Entry, total)).ToList();
 
             // A filter narrows WHAT is on screen only, never what is staged or what was seen.
             // Leaving it around makes this list a subset of itself: it filters on names, these

@@ -421,7 +421,7 @@ public sealed partial class MainWindow
         Pick(row, ctrl, shift);
     }
 
-    void Pick(FolderNode row, bool control, bool shift)
+    void Pick(FolderNode row, bool control = false, bool shift = false)
     {
         // Rows that can't be taken only move the map.
         if (!row.Selectable)

@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         // ahead of the small settings below.
         ProSection(about,
             close: () => dismiss?.Invoke(),
-            plan: r => followUp = r);
+            after: r => followUp = r);
 
         // ── Help ───────────────────────────────────────────────────────────
         // Before the small settings: this is the one people come to the
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
                             messages > 0 ? RedCount(messages) : null);
         SupportSection(help,
             close: () => dismiss?.Invoke(),
-            plan: r => followUp = r);
+            after: r => followUp = r);
 
         // ── Alerts ─────────────────────────────────────────────────────────
         var alerts = Card(page, Str.Get("Settings.Alerts"));

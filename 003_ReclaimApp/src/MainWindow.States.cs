@@ -172,7 +172,7 @@ public sealed partial class MainWindow
         Tree.Visibility = message.Length > 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    private async Task<bool> RequireProAsync(string feature, string detail)
+    private async Task<bool> RequireProAsync(string feature, string detail = "")
     {
         // Pro users never see the gate; every path below ends by reading Licence.IsPro again, so a
         // purchase or code entered from the dialog lets the feature run at once.

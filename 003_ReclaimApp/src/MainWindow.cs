@@ -16,8 +16,8 @@ public sealed partial class MainWindow : Window
     private async Task ShowSeatsAsync()
     {
         // Without a licence code there are no seats to list, so the dialog never opens.
-        var state = new SeatsDialog { window = this, code = Licence.Current.Current?.Code };
-        if (state.code == null)
+        var state = new SeatsSession { Owner = this, Code = Licence.Current.Current?.Code! };
+        if (state.Code == null)
         {
             return;
         }
@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
         // The busy indicator covers only the fetch and is released even if the fetch throws.
         using (Working())
         {
-            seats = await Licence.SeatsAsync(state.code);
+            seats = await Licence.SeatsAsync(state.Code) ?? [];
         }
 
         var list = new StackPanel { Width = 630, Spacing = 6 };
@@ -36,63 +36,61 @@ public sealed partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 6),
         });
-        state.dialog = null;
-        state.changed = false;
+        state.Dialog = null;
+        state.Changed = false;
 
         foreach (Licence.Seat seat in seats)
         {
-            var item = new SeatRow { owner = state, seat = seat };
-            item.row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 6, 0, 6) };
-            item.row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            item.row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var item = new SeatRow { Session = state, Seat = seat };
+            item.Row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 6, 0, 6) };
+            item.Row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            item.Row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var text = new StackPanel();
-            item.title = new TextBlock
+            item.Title = new TextBlock
             {
-                FontWeight = item.seat.IsThisPc ? FontWeights.SemiBold : FontWeights.Normal,
+                FontWeight = item.Seat.IsThisPc ? FontWeights.SemiBold : FontWeights.Normal,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            item.detail = new TextBlock { FontSize = 12, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis };
+            item.Detail = new TextBlock { FontSize = 12, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis };
             // The name is copied into the row so a rename can update it and repaint without
             // refetching the list.
-            item.name = item.seat.Name;
+            item.Name = item.Seat.Name;
             item.Paint();
-            text.Children.Add(item.title);
-            text.Children.Add(item.detail);
+            text.Children.Add(item.Title);
+            text.Children.Add(item.Detail);
 
-            item.editor = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Visibility = Visibility.Collapsed };
-            item.box = new TextBox { PlaceholderText = Str.Get("Pro.Seats.NamePlaceholder"), MaxLength = 60, Width = 300 };
-            item.save = new Button
+            item.Editor = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Visibility = Visibility.Collapsed };
+            item.Box = new TextBox { PlaceholderText = Str.Get("Pro.Seats.NamePlaceholder"), MaxLength = 60, Width = 300 };
+            item.Save = new Button
             {
                 Content = Str.Get("Pro.Seats.Save"),
                 Style = Application.Current.Resources["AccentButtonStyle"] as Style,
             };
             var cancel = new Button { Content = Str.Get("Btn.Cancel") };
-            item.editor.Children.Add(item.box);
-            item.editor.Children.Add(item.save);
-            item.editor.Children.Add(cancel);
-            text.Children.Add(item.editor);
-            item.row.Children.Add(text);
+            item.Editor.Children.Add(item.Box);
+            item.Editor.Children.Add(item.Save);
+            item.Editor.Children.Add(cancel);
+            text.Children.Add(item.Editor);
+            item.Row.Children.Add(text);
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-            item.rename = new Button { Content = Str.Get("Pro.Seats.Rename") };
-            item.release = new Button { Content = Str.Get("Pro.Seats.Release") };
-            actions.Children.Add(item.rename);
-            actions.Children.Add(item.release);
+            item.Rename = new Button { Content = Str.Get("Pro.Seats.Rename") };
+            item.Release = new Button { Content = Str.Get("Pro.Seats.Release") };
+            actions.Children.Add(item.Rename);
+            actions.Children.Add(item.Release);
             Grid.SetColumn(actions, 1);
-            item.row.Children.Add(actions);
+            item.Row.Children.Add(actions);
 
-            // The seat is kept twice on the row.
-            item.thisSeat = item.seat;
-            item.rename.Click += item.OnRenameClicked;
-            cancel.Click += item.OnCancelClicked;
-            item.save.Click += item.OnSaveClicked;
-            item.box.KeyDown += item.OnBoxKeyDown;
-            item.release.Click += item.OnReleaseClicked;
-            list.Children.Add(item.row);
+            item.Rename.Click += item.OnRenameClick;
+            cancel.Click += item.OnCancelClick;
+            item.Save.Click += item.OnSaveClick;
+            item.Box.KeyDown += item.OnBoxKeyDown;
+            item.Release.Click += item.OnReleaseClick;
+            list.Children.Add(item.Row);
         }
 
-        state.dialog = new ContentDialog
+        state.Dialog = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
             Title = Str.Get("Pro.Seats.Title"),
@@ -105,11 +103,11 @@ public sealed partial class MainWindow : Window
             CloseButtonText = Str.Get("Settings.Done"),
             RequestedTheme = Root.RequestedTheme,
         };
-        Widen(state.dialog, 720);
-        await ShowDialogAsync(state.dialog);
+        Widen(state.Dialog, 720);
+        await ShowDialogAsync(state.Dialog);
         // The title-bar pill is repainted only when some row reported a rename or release during
         // the dialog.
-        if (state.changed)
+        if (state.Changed)
         {
             PaintPro();
         }
@@ -421,30 +419,4 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static string Local(DateTime utc) =>
         DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime().ToString("d", CultureInfo.CurrentCulture);
-
-    /// <summary>State shared by the rows of the seats dialog.</summary>
-    private sealed partial class SeatsDialog
-    {
-        public MainWindow window = null!;
-        public string? code;
-        public ContentDialog? dialog;
-        public bool changed;
-    }
-
-    /// <summary>One PC in the seats dialog, with its name editor and actions.</summary>
-    private sealed partial class SeatRow
-    {
-        public SeatsDialog owner = null!;
-        public Licence.Seat seat = default!;
-        public Grid row = null!;
-        public TextBlock title = null!;
-        public TextBlock detail = null!;
-        public string? name;
-        public StackPanel editor = null!;
-        public TextBox box = null!;
-        public Button save = null!;
-        public Button rename = null!;
-        public Button release = null!;
-        public Licence.Seat thisSeat = default!;
-    }
 }

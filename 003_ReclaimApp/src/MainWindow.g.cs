@@ -42,7 +42,7 @@ namespace Reclaim.App
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        private class MainWindow_obj11_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
+        private partial class MainWindow_obj11_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
         {
             private global::Reclaim.App.DuplicateSet dataRoot;
             private bool initialized = false;
@@ -254,7 +254,7 @@ namespace Reclaim.App
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        private class MainWindow_obj20_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
+        private partial class MainWindow_obj20_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
         {
             private global::Reclaim.App.Batch dataRoot;
             private bool initialized = false;
@@ -466,7 +466,7 @@ namespace Reclaim.App
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        private class MainWindow_obj27_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
+        private partial class MainWindow_obj27_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
         {
             private global::Reclaim.App.StagedItem dataRoot;
             private bool initialized = false;
@@ -670,7 +670,7 @@ namespace Reclaim.App
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        private class MainWindow_obj74_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
+        private partial class MainWindow_obj74_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector,  global::Reclaim.App.MainWindow.IMainWindow_Bindings
         {
             private global::Reclaim.App.Finding dataRoot;
             private bool initialized = false;

@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
     FolderNode? _outsideRow;
     long _outsideBytes;
     bool _outsideFromBitmap;
-    (char, string)? _revealWhenRead;
+    (char Drive, string Path)? _revealWhenRead;
     bool _statusBusy;
     long _regenerableBytes;
     int _regenerableCount;
