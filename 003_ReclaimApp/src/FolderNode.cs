@@ -136,7 +136,7 @@ public sealed class FolderNode : INotifyPropertyChanged
 
     /// <summary>Whether there is anything under the row to show.</summary>
     public bool CanOpen => IsGroup ? Children.Count > 0
-        : IsDirectory && !IsPlaceholder && !IsDenied && (Files > 0 || Directories > 1);
+        : IsDirectory && !IsPlaceholder && !(Files == 0 && Directories == 1);
 
     public bool IsBusy => _work != Work.None;
     public int SteamAppId { get; set; }

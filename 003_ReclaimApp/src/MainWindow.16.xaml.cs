@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
 
         var drive = _drive;
         // An unknown drive gives a total of 0, and the journal size is then worked out from 0.
-        var total = _volumes.FirstOrDefault(v => v.Letter == drive)?.TotalBytes ?? 0L;
+        var total = _volumes.FirstOrDefault(v => v.Drive == drive)?.TotalBytes ?? 0L;
         var size = JournalSizeFor(total);
 
         var dialog = new ContentDialog

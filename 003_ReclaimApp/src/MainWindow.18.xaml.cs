@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         // The lists are per drive. A view of another one switches all the way over.
-        if (!view.AnyDrive && view.Drive != _drive && _volumes.Any(v => v.Letter == view.Drive))
+        if (!view.AnyDrive && view.Drive != _drive && _volumes.Any(v => v.Drive == view.Drive))
             await OpenVolumeAsync(view.Drive);
         // The switch can fail or the view's drive may be absent, leaving no drive open.
         if (_drive == 0) return;

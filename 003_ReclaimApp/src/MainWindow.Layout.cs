@@ -519,7 +519,10 @@ public sealed partial class TemplateSlot : Grid
 {
     public TemplateSlot() => DataContextChanged += (_, args) =>
     {
-        if (Children.Count == 0 && args.NewValue is { } item) Children.Add(MainWindow.BuildItem(item));
+        if (Children.Count > 0 || args.NewValue is not { } item) return;
+        var built = MainWindow.BuildItem(item);
+        built.DataContext = item;
+        Children.Add(built);
     };
 }
 

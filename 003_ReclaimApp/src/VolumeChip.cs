@@ -21,7 +21,6 @@ public sealed class VolumeChip : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public char Drive => _volume.Drive;
-    public char Letter => _volume.Drive;
     public string? Share { get; }
     public bool IsRemote => Share is not null;
     public bool IsCurrent { get; }

@@ -42,13 +42,6 @@ public static class Wsl
 
     public static void Shutdown() => Run("wsl.exe", "--shutdown", Encoding.Unicode);
 
-    /// <summary>Stops WSL, which holds the disk open, and compacts the disk's file.</summary>
-    public static int Compact(Disk disk)
-    {
-        Shutdown();
-        return Compact(disk.Path);
-    }
-
     /// <summary>Compacts a virtual disk file with diskpart, elevated. diskpart's exit code, -1223 when
     /// the elevation prompt was declined.</summary>
     public static int Compact(string path)
