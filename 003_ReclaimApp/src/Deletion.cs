@@ -23,7 +23,7 @@ public static class Deletion
         if (isGroup) return new(DeleteRisk.Refuse, Str.Get("Risk.Group"));
         var full = path.TrimEnd('\\');
         if (full.Length <= 2) return new(DeleteRisk.Refuse, Str.Get("Risk.Root"));
-        if (SystemNames.Contains(Path.GetFileName(full), StringComparer.OrdinalIgnoreCase))
+        if (SystemNames.Contains(full[(full.LastIndexOf('\\') + 1)..], StringComparer.OrdinalIgnoreCase))
             return new(DeleteRisk.Refuse, Str.Get("Risk.System"));
 
         foreach (var (folder, risk, reason) in Guarded())
