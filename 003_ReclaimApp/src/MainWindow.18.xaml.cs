@@ -149,43 +149,4 @@ public sealed partial class MainWindow : Window
                 break;
         }
     }
-
-    async void ShowFromMenuAsync(object sender)
-    {
-        if (sender is not FrameworkElement { Tag: string name }) return;
-        var view = SavedViews.All.FirstOrDefault(any => any.Name == name);
-        if (view is null || _client is null) return;
-        // Only block when the view would read the drive currently indexing; a view of another
-        // drive may proceed.
-        if (_volumeState == IndexState.Indexing && (view.AnyDrive || view.Drive == _drive))
-        {
-            await ExplainReadingAsync(sender as FrameworkElement);
-            return;
-        }
-        // The lists are per drive. A view of another one switches all the way over.
-        if (!view.AnyDrive && view.Drive != _drive && _volumes.Any(v => v.Drive == view.Drive))
-            await OpenVolumeAsync(view.Drive);
-        // The switch can fail or the view's drive may be absent, leaving no drive open.
-        if (_drive == 0) return;
-        // Unknown sort names fall back to smallest first.
-        SetSort(view.Sort switch { "name" => SortBy.Name, "modified" => SortBy.Modified, "files" => SortBy.FilesFirst, _ => SortBy.Smallest });
-        await SetMeasureAsync(view.Measure == "logical" ? Measure.Logical : Measure.Physical);
-        switch (view.Kind)
-        {
-            case "category":
-                await ShowCategoryAsync(view.Argument == "stale" ? Category.NeverOpened : Category.BuildArtifacts);
-                break;
-            case "grew":
-                await ShowGrewAsync();
-                break;
-            case "search":
-                FilterBox.Text = view.Argument;
-                FilterBox.Focus(FocusState.Programmatic);
-                break;
-            default:
-                await RevealAsync(view.Argument);
-                break;
-        }
-        Say($"“{view.Name}”");
-    }
 }

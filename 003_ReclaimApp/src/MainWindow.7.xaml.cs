@@ -41,6 +41,7 @@ public sealed partial class MainWindow
             {
                 "stale" => Category.Stale,
                 "empty" => Category.Empty,
+                "regenerable" => Category.Regenerable,
                 _ => Category.Large,
             };
             await ShowCategoryAsync(kind);

@@ -53,8 +53,9 @@ public sealed partial class MainWindow
 
     private Grid TitleBarRow()
     {
-        var bar = Element(195, new Grid { Height = 48, Padding = new Thickness(12, 0, 0, 0), ColumnSpacing = 8 });
-        foreach (var width in new[] { GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto, GridLength.Auto })
+        // The title bar proper is the part that drags the window; what is clicked sits beside it.
+        var bar = new Grid { Height = 48, Padding = new Thickness(12, 0, 0, 0), ColumnSpacing = 8 };
+        foreach (var width in new[] { GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto })
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
 
         var name = new TextBlock { Text = "Reclaim", FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
@@ -77,7 +78,9 @@ public sealed partial class MainWindow
         var where = Row(8, name, pill, scope);
         where.VerticalAlignment = VerticalAlignment.Center;
         Place(bar, where, column: 0);
-        Place(bar, Element(194, new TextBlock { VerticalAlignment = VerticalAlignment.Center, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 360 }), column: 1);
+        var drag = Element(195, new Grid { Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) });
+        drag.Children.Add(Element(194, new TextBlock { VerticalAlignment = VerticalAlignment.Center, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis }));
+        Place(bar, drag, column: 1);
         Place(bar, Element(188, new TextBox { PlaceholderText = Str.Get("Filter.Placeholder"), Width = 260, VerticalAlignment = VerticalAlignment.Center }), column: 2);
 
         FolderMenu = new MenuFlyout();
@@ -117,12 +120,12 @@ public sealed partial class MainWindow
             Element(166, new Button { Content = new FontIcon { Glyph = "\uE72C", FontSize = 14 } }),
             settings);
         tools.VerticalAlignment = VerticalAlignment.Center;
-        Place(bar, tools, column: 4);
+        Place(bar, tools, column: 3);
         var pro = Row(0, Element(196, new Button { Visibility = Visibility.Collapsed }),
             Element(197, new Button { Visibility = Visibility.Collapsed, Style = Accent() }));
         pro.VerticalAlignment = VerticalAlignment.Center;
-        Place(bar, pro, column: 5);
-        Place(bar, Element(198, new Border { Width = 138 }), column: 6);
+        Place(bar, pro, column: 4);
+        Place(bar, Element(198, new Border { Width = 138 }), column: 5);
         return bar;
     }
 
