@@ -11,7 +11,8 @@ public static class FrameworkAndIpc
     {
         /// <summary>Sends one request. "support.reply" adds to a support thread (id, body, whether to
         /// add a fresh log, the uploads) and answers <c>{ok}</c>, <c>{ok, gone}</c> when the request was
-        /// closed, or <c>{ok: false, problem}</c>; null when the desk could not be reached.</summary>
+        /// closed, <c>{ok: false, problem}</c> when the desk refused the files, or <c>{ok: false, error}</c>
+        /// when it refused the reply; null when the desk could not be reached.</summary>
         public static async Task<JsonNode?> SendAsync(JsonObject request)
         {
             if ((string?)request["op"] != "support.reply") throw new ArgumentException("unknown op " + request["op"]);
@@ -26,7 +27,8 @@ public static class FrameworkAndIpc
                 null => new JsonObject { ["ok"] = true },
                 "offline" => null,
                 "gone" => new JsonObject { ["ok"] = true, ["gone"] = true },
-                _ => new JsonObject { ["ok"] = false, ["problem"] = problem },
+                "too" or "type" or "toomany" => new JsonObject { ["ok"] = false, ["problem"] = problem },
+                _ => new JsonObject { ["ok"] = false, ["error"] = problem },
             };
         }
     }

@@ -91,13 +91,14 @@ public class WindowRulesTests
     {
         var (problem, id) = await Support.CreateAsync(SupportCategory.Question, "Why", "Why is C: full?", null, [], []);
         Assert.Null(problem);
-        JsonObject Reply(string to, string file) => new()
+        JsonObject Reply(string to, string file, string body = "More detail") => new()
         {
-            ["op"] = "support.reply", ["id"] = to, ["body"] = "More detail", ["log"] = false,
+            ["op"] = "support.reply", ["id"] = to, ["body"] = body, ["log"] = false,
             ["uploads"] = new JsonArray(new JsonObject { ["name"] = file, ["contentType"] = "text/plain", ["base64"] = "aGk=" }),
         };
         Assert.Equal("""{"ok":true}""", (await FrameworkAndIpc.Client.SendAsync(Reply(id!, "a.txt")))!.ToJsonString());
         Assert.Equal("""{"ok":false,"problem":"type"}""", (await FrameworkAndIpc.Client.SendAsync(Reply(id!, "a.exe")))!.ToJsonString());
+        Assert.Equal("""{"ok":false,"error":"invalid"}""", (await FrameworkAndIpc.Client.SendAsync(Reply(id!, "a.txt", " ")))!.ToJsonString());
         Assert.Equal("""{"ok":true,"gone":true}""", (await FrameworkAndIpc.Client.SendAsync(Reply("999", "a.txt")))!.ToJsonString());
         Assert.Equal(2, (await Support.OpenAsync(id!))!.Messages.Count);
     }
