@@ -41,6 +41,7 @@ public sealed partial class MainWindow
             {
                 "stale" => Category.Stale,
                 "empty" => Category.Empty,
+                "regenerable" => Category.Regenerable,
                 _ => Category.Large,
             };
             await ShowCategoryAsync(kind);
@@ -421,7 +422,7 @@ public sealed partial class MainWindow
         Pick(row, ctrl, shift);
     }
 
-    void Pick(FolderNode row, bool control, bool shift)
+    void Pick(FolderNode row, bool control = false, bool shift = false)
     {
         // Rows that can't be taken only move the map.
         if (!row.Selectable)
