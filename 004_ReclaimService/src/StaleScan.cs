@@ -1,4 +1,5 @@
 using Reclaim.Indexer;
+using Reclaim.Indexer.Ntfs;
 
 namespace Reclaim.Service;
 
@@ -29,6 +30,8 @@ public static class StaleScan
         for (var node = 0; node < store.Capacity; node++)
         {
             if (!store.Exists(node) || !store.InUse(node)) continue;
+            // The file system's own files keep the format's times, and a reparse point is not a place.
+            if (node < MftReader.FirstUserRecord || store.IsReparsePoint(node)) continue;
             counted++;
             if (!Stale(node)) continue;
 

@@ -1,21 +1,34 @@
-using Reclaim.Indexer.Native;
+using Reclaim.Indexer.Ntfs;
 
 namespace Reclaim.Service;
 
-/// <summary>What the file system itself reports as allocated on a volume.</summary>
+/// <summary>What the file system itself reports as allocated on a volume: its allocation bitmap.</summary>
 public static class VolumeUsage
 {
-    /// <summary>The volume's size less its free space; 0 when the volume cannot say.</summary>
+    /// <summary>A volume whose index has applied changes is read again at most this often.</summary>
+    private static readonly TimeSpan RereadInterval = TimeSpan.FromMinutes(1);
+
+    /// <summary>
+    /// The bytes the volume's bitmap marks allocated, kept in the slot and read again only once the index
+    /// has applied changes since the last read and the interval has passed. 0 for a service that only walks,
+    /// which cannot open the volume, and while the bitmap has never been read.
+    /// </summary>
     public static long Allocated(VolumeSlot slot, bool walkOnly)
     {
+        if (walkOnly) return 0;
+        if (slot.BitmapReadUtc != default
+            && (slot.ChangesApplied == slot.BitmapChanges || DateTime.UtcNow - slot.BitmapReadUtc < RereadInterval))
+            return slot.BitmapAllocated;
         try
         {
-            var volume = Volumes.Describe(slot.Drive);
-            return volume.IsReady ? volume.TotalBytes - volume.FreeBytes : 0;
+            slot.BitmapAllocated = VolumeBitmapSummary.Read(slot.Drive).AllocatedBytes;
+            slot.BitmapChanges = slot.ChangesApplied;
+            slot.BitmapReadUtc = DateTime.UtcNow;
         }
         catch (Exception)
         {
-            return 0;
+            // Unreadable now: the last figure stands.
         }
+        return slot.BitmapAllocated;
     }
 }

@@ -25,7 +25,7 @@ public sealed class MftReader
     /// Records below this number are counted as metafiles. Their space goes to metafile totals
     /// instead of user data.
     /// </summary>
-    private const uint FirstUserRecord = 16;
+    public const uint FirstUserRecord = 16;
 
     /// <summary>
     /// Size of one MFT read request.

@@ -2,7 +2,7 @@
  * kernel32.dll.so (the name .NET probes for a DllImport of kernel32.dll) when the build is not on
  * Windows. RECLAIM_VOLUMES ("Z=/abs/z.img;Y=/abs/y.img") maps drive letters to NTFS images: \\.\Z:
  * opens the image read-only, and paths under Z:\ are answered from the image's ntfs-3g mount while it
- * has one. What only the file system knows (label, free space, a file's clusters) is read from the
+ * has one. What only the file system knows (label, free space, its bitmap, a file's clusters) is read from the
  * image with libntfs-3g. A failure sets errno to the Windows error a device without the feature gives, which is what
  * Marshal.GetLastPInvokeError reads. Handles are file descriptors. */
 #define _GNU_SOURCE
@@ -193,13 +193,38 @@ static BOOL retrieval_pointers(int fd, int64_t start, uint8_t *output, uint32_t 
     return ok ? 1 : fail(error);
 }
 
-/* An image has no USN journal; a file's extents are read from its image; no device here answers
- * other control codes. */
+/* FSCTL_GET_VOLUME_BITMAP on \\.\X:: the image's $Bitmap from the starting cluster, rounded down to a
+ * byte, in VOLUME_BITMAP_BUFFER form; ERROR_MORE_DATA while more of it remains than the buffer holds. */
+static BOOL volume_bitmap(int fd, int64_t start, uint8_t *output, uint32_t length, uint32_t *returned)
+{
+    char link[64], image[4096];
+    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
+    ssize_t size = readlink(link, image, sizeof image - 1);
+    if (size < 0 || start < 0) return fail(ERROR_INVALID_PARAMETER);
+    if (length < 24) return fail(ERROR_INSUFFICIENT_BUFFER);
+    image[size] = 0;
+    ntfs_volume *volume = volume_of(image);
+    if (!volume) return 0;
+
+    start &= ~7LL;
+    int64_t bytes = (volume->nr_clusters - start + 7) / 8, copy = bytes < length - 16 ? bytes : length - 16;
+    BOOL ok = start < volume->nr_clusters && ntfs_attr_pread(volume->lcnbmp_na, start / 8, copy, output + 16) == copy;
+    *(int64_t *)output = start;
+    *(int64_t *)(output + 8) = volume->nr_clusters - start;
+    *returned = 16 + (uint32_t)copy;
+    ntfs_umount(volume, 0);
+    return !ok ? fail(ERROR_INVALID_PARAMETER) : copy < bytes ? fail(ERROR_MORE_DATA) : 1;
+}
+
+/* An image has no USN journal; a file's extents and the volume's bitmap are read from its image; no
+ * device here answers other control codes. */
 BOOL DeviceIoControl(HANDLE device, uint32_t code, void *input, uint32_t inputLength, void *output,
     uint32_t outputLength, uint32_t *returned, void *overlapped)
 {
     if (code == 0x90073 && input && inputLength >= 8)
         return retrieval_pointers((int)device, *(int64_t *)input, output, outputLength, returned);
+    if (code == 0x9006F && input && inputLength >= 8)
+        return volume_bitmap((int)device, *(int64_t *)input, output, outputLength, returned);
     return fail(code == 0x900F4 || code == 0x900BB ? ERROR_JOURNAL_NOT_ACTIVE : ERROR_INVALID_FUNCTION);
 }
 

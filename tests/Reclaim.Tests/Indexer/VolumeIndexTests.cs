@@ -10,7 +10,8 @@ namespace Reclaim.Tests.Indexer;
 
 /// <summary>
 /// Images made once for the class: Z is an NTFS volume made by make-volume from a small tree, Y holds a
-/// FAT32 boot sector, X is a copy of Z with one record's fixup broken. RECLAIM_VOLUMES maps the letters;
+/// FAT32 boot sector, X is a copy of Z with one record's fixup broken, V is an empty 70 GB volume (sparse)
+/// whose bitmap takes more than one request. RECLAIM_VOLUMES maps the letters;
 /// the Windows stand-in reads it on each open, so it is set in the native environment before any call.
 /// </summary>
 public sealed class Volumes : IDisposable
@@ -18,6 +19,7 @@ public sealed class Volumes : IDisposable
     public readonly string Folder = Directory.CreateTempSubdirectory("reclaim-indexer-").FullName;
     public string Image => Path.Combine(Folder, "z.img");
     public string Damaged => Path.Combine(Folder, "x.img");
+    public string Large => Path.Combine(Folder, "v.img");
 
     public Volumes()
     {
@@ -42,7 +44,8 @@ public sealed class Volumes : IDisposable
         "FAT32   "u8.CopyTo(fat.AsSpan(82));
         File.WriteAllBytes(Path.Combine(Folder, "y.img"), fat);
         File.Copy(Image, Damaged);
-        setenv("RECLAIM_VOLUMES", $"Z={Image};Y={Path.Combine(Folder, "y.img")};X={Damaged}", 1);
+        Run(Path.Combine(RepositoryRoot(), "stubs", "windows", "make-volume"), $"{Large} 70G");
+        setenv("RECLAIM_VOLUMES", $"Z={Image};Y={Path.Combine(Folder, "y.img")};X={Damaged};V={Large}", 1);
     }
 
     public static void Run(string program, string arguments)
@@ -94,6 +97,27 @@ public sealed class VolumeIndexTests(Volumes volumes) : IClassFixture<Volumes>
         Assert.True(store.IsDirectory(deep) && !store.IsDirectory(note));
         // ntfs-3g maps root to the Administrators group as owner.
         Assert.Equal("S-1-5-32-544", index.OwnerOf(store.SecurityId(note)));
+    }
+
+    [Fact]
+    public void BitmapCountsTheClustersTheMountedVolumeHasInUse()
+    {
+        // The bitmap's middle (where mkntfs puts the log) lies past the first request, and its last byte
+        // marks a cluster past the end.
+        var summary = VolumeBitmapSummary.Read('V');
+        var mount = Directory.CreateDirectory(Path.Combine(volumes.Folder, "v")).FullName;
+        Volumes.Run("ntfs-3g", $"-o ro {volumes.Large} {mount}");
+        try
+        {
+            var mounted = new DriveInfo(mount);
+            Assert.Equal(3, summary.Requests);
+            Assert.Equal((mounted.TotalSize, mounted.TotalSize - mounted.TotalFreeSpace),
+                (summary.TotalBytes, summary.AllocatedBytes));
+        }
+        finally
+        {
+            Volumes.Run("umount", mount);
+        }
     }
 
     [Fact]

@@ -112,6 +112,9 @@ public sealed class ServiceJobTests
         Assert.Equal([@"W:\old"], stale.Hits.Select(h => h.Path));
         var totalsOnly = await client.CategoryAsync(W, Category.Stale, DateTime.UtcNow.AddYears(-1).ToFileTimeUtc(), take: 0);
         Assert.Equal((1, 0), (totalsOnly.Total, totalsOnly.Hits.Count));
+        // With a cutoff after the image was made, every top place is stale, but not the file system's own files.
+        var all = await client.CategoryAsync(W, Category.Stale, DateTime.UtcNow.AddMinutes(1).ToFileTimeUtc());
+        Assert.Equal([@"W:\app", @"W:\docs", @"W:\empty", @"W:\media", @"W:\old"], all.Hits.Select(h => h.Path).Order());
 
         var findings = await client.CategoryAsync(W, Category.Findings);
         Assert.Equal([@"W:\app\node_modules"], findings.Hits.Select(h => h.Path));
@@ -213,7 +216,7 @@ public sealed class ServiceJobTests
         {
             using var client = await ServiceClient.ConnectAsync(5_000, userMode: true);
             var status = await RunningService.ReadyAsync(client);
-            Assert.Equal(IndexState.Stale, status.State);
+            Assert.Equal((IndexState.Stale, 0L), (status.State, status.VolumeAllocated));
             var names = (await client.GetChildrenAsync(W, 5, SortBy.Name, false, 0, 100)).Entries.Select(e => e.Name);
             Assert.Equal(["app", "docs", "empty", "media", "old"], names.Where(n => !n.StartsWith('$')));
         }
