@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         }
         var snapshots = new Dictionary<int, MapTile?>();
         var caption = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        var map = new Treemap();
+        var map = new Treemap { Height = 320 };
         var slider = new Slider { Minimum = 0, Maximum = days.Count - 1, StepFrequency = 1 };
         var play = new Button { Content = Get("Lapse.Play") };
         var timer = DispatcherQueue.CreateTimer();

@@ -285,12 +285,15 @@ public sealed partial class MainWindow : Window
         FolderMenu.Hide();
         DriveMenu.Hide();
         SortMenu.Hide();
+        // The view runs as it was saved: with its sort, as SortKey wrote it, and its measure.
+        SetSort(view.Sort switch { "files" => SortBy.Files, "name" => SortBy.Name, "modified" => SortBy.Modified, _ => SortBy.Allocated });
+        await SetMeasureAsync(view.Measure == "logical" ? Measure.Logical : Measure.Physical);
         switch (view.Kind)
         {
             // Only a saved letter from A to Z opens as a folder; '*' or a lowercase letter falls
-            // through to the search below.
+            // through to the search below. Another drive is opened only while the list holds it.
             case "folder" when view.Drive is >= 'A' and <= 'Z':
-                if (char.ToUpperInvariant(_drive) != char.ToUpperInvariant(view.Drive))
+                if (char.ToUpperInvariant(_drive) != char.ToUpperInvariant(view.Drive) && _volumes.Any(v => v.Drive == view.Drive))
                     await OpenVolumeAsync(view.Drive);
                 // An argument without a backslash cannot be a path, so the drive's top level is
                 // shown instead.

@@ -119,6 +119,7 @@ public sealed partial class MainWindow
     /// rule's days, matching its pattern, not staged already. Nothing goes until the manifest is committed.</summary>
     private async Task ApplyRulesAsync(char drive)
     {
+        if (!Licence.IsPro) return;
         var rules = Rules.All.Where(r => r.On && r.Drive == char.ToUpperInvariant(drive)).ToList();
         if (rules.Count == 0) return;
         var due = await Task.Run(() => rules.SelectMany(Due).Where(d => !Staged.Holds(d.Path)).ToList());
