@@ -1,6 +1,4 @@
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using Telemetry;
@@ -9,7 +7,7 @@ namespace Reclaim.App
 {
     /// <summary>Usage information: crash reports and the index anomalies the service finds, sent only
     /// while <see cref="Settings.Telemetry"/> is on, and the machine id every server knows this PC by.</summary>
-    public static class Telemetry
+    public static partial class Telemetry
     {
         const string Key = "<telemetry-key>";
         const string KeyHeader = "X-Reclaim-Key";
@@ -27,19 +25,6 @@ namespace Reclaim.App
 
         /// <summary>The anomalies already sent this run: the status poll reports the same ones every second.</summary>
         static readonly HashSet<string> Sent = new();
-
-        /// <summary>This PC's id: Windows' own machine GUID, hashed so the GUID itself never travels;
-        /// null when it cannot be read.</summary>
-        public static string? MachineId()
-        {
-            try
-            {
-                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-                if (key?.GetValue("MachineGuid") is not string { Length: > 0 } guid) return null;
-                return "m-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(guid.ToLowerInvariant())))[..32];
-            }
-            catch (Exception) { return null; }
-        }
 
         /// <summary>An anomaly the service found in a volume's index, with the volume's figures; each
         /// one goes once a run.</summary>

@@ -15,11 +15,16 @@ internal static class Program
     /// <summary>The one host, as the window has it: <c>RECLAIM_API_URL</c> overrides it.</summary>
     static readonly Uri Base = new($"{(Environment.GetEnvironmentVariable("RECLAIM_API_URL") ?? "https://reclaimapi.example").TrimEnd('/')}/");
 
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    /// <summary>The window's application key, sent as its licensing client sends it (<c>Licence.Key</c>).</summary>
+    const string Key = "YOUR_APP_KEY";
+    const string KeyHeader = "X-Reclaim-Key";
 
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15), DefaultRequestHeaders = { { KeyHeader, Key } } };
+
+    /// <summary>This PC as the window's <c>Licence.MachineId</c> knows it, else by its name.</summary>
     static string MachineId => Environment.GetEnvironmentVariable("RECLAIM_MACHINE_ID") is { Length: > 0 } forced
         ? forced
-        : Environment.MachineName;
+        : Reclaim.App.Telemetry.MachineId() ?? Environment.MachineName;
 
     static string Version => typeof(Program).Assembly.GetName().Version?.ToString() ?? "unknown";
 
