@@ -106,12 +106,19 @@ public class WindowRulesTests
     [Fact]
     public void TheServiceIsHandedAlertsOnlyWithPro()
     {
+        var (clock, report) = (Licence.Current.LocalTrialStartedUtc, Settings.Report);
         Settings.Alerts = true;
         Settings.AlertEmail = "me@example.com";
-        Handover.Write();
-        var lines = File.ReadAllLines(Handover.Path);
-        Assert.Contains(Licence.IsPro ? "alerts=yes" : "alerts=no", lines);
-        Assert.Contains("alertemail=me@example.com", lines);
-        Assert.Contains(Licence.IsPro ? $"report={Settings.Report}" : "report=never", lines);
+        Settings.Report = "month";
+        try
+        {
+            Licence.Current.LocalTrialStartedUtc = null;
+            Handover.Write();
+            Assert.Equal(["alerts=no", "alertemail=me@example.com", "report=never"], File.ReadAllLines(Handover.Path)[1..]);
+            Licence.Current.LocalTrialStartedUtc = DateTime.UtcNow;
+            Handover.Write();
+            Assert.Equal(["alerts=yes", "alertemail=me@example.com", "report=month"], File.ReadAllLines(Handover.Path)[1..]);
+        }
+        finally { (Licence.Current.LocalTrialStartedUtc, Settings.Report) = (clock, report); }
     }
 }
