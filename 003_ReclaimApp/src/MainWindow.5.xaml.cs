@@ -285,8 +285,9 @@ public sealed partial class MainWindow : Window
         FolderMenu.Hide();
         DriveMenu.Hide();
         SortMenu.Hide();
-        // The view runs as it was saved: with its sort, as SortKey wrote it, and its measure.
-        SetSort(view.Sort switch { "files" => SortBy.Files, "name" => SortBy.Name, "modified" => SortBy.Modified, _ => SortBy.Allocated });
+        // The view runs as it was saved: with its sort, as SortKey wrote it, and its measure. Unknown
+        // sort names fall back to smallest first.
+        SetSort(view.Sort switch { "allocated" => SortBy.Allocated, "name" => SortBy.Name, "modified" => SortBy.Modified, "files" => SortBy.FilesFirst, _ => SortBy.Smallest });
         await SetMeasureAsync(view.Measure == "logical" ? Measure.Logical : Measure.Physical);
         switch (view.Kind)
         {
