@@ -11,7 +11,7 @@ namespace Reclaim.Indexer;
 /// <summary>
 /// Builds a volume's tree by listing its directories through the filesystem: the way in without the
 /// privilege to read the MFT, or on a volume that is not NTFS. The root is node 5, as on NTFS, and every
-/// other entry takes the next free node. A directory is marked settled once everything beneath it has been
+/// other entry takes the next free node from the first user record on, so none passes for a metafile. A directory is marked settled once everything beneath it has been
 /// listed, so a preview taken meanwhile can tell a finished roll-up from a partial one.
 /// </summary>
 public static class DirectoryWalker
@@ -28,7 +28,7 @@ public static class DirectoryWalker
         store.SetIdentity(writer, RootNode, RootNode, ".", RecordFlags.InUse | RecordFlags.Directory, 0, 1);
         storeReady?.Invoke(store);
 
-        int next = RootNode + 1;
+        int next = (int)MftReader.FirstUserRecord;
         long files = 0, directories = 0, overflow = 0, listed = 0, queued = 1;
         var incomplete = new HashSet<int>();
         var buffer = new byte[64 * 1024];
@@ -129,13 +129,5 @@ public static class DirectoryWalker
 
     /// <summary>The node flags a file's attributes give.</summary>
     internal static RecordFlags FlagsOf(uint attributes)
-    {
-        var flags = RecordFlags.InUse;
-        if ((attributes & 0x10) != 0) flags |= RecordFlags.Directory;
-        if ((attributes & 0x200) != 0) flags |= RecordFlags.Sparse;
-        if ((attributes & 0x400) != 0) flags |= RecordFlags.ReparsePoint;
-        if ((attributes & 0x800) != 0) flags |= RecordFlags.Compressed;
-        if ((attributes & 0x1000) != 0) flags |= RecordFlags.Offline;
-        return flags;
-    }
+        => RecordFlags.InUse | ((attributes & 0x10) != 0 ? RecordFlags.Directory : RecordFlags.None) | MftRecordParser.FlagsOf(attributes);
 }

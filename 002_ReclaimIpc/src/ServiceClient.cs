@@ -253,8 +253,8 @@ public sealed class ServiceClient : IDisposable
             var node = p.ReadInt32();
             var path = Text(ref p);
             // The service's paths are Windows paths, whatever runs this.
-            var name = path.TrimEnd('\\');
-            var entry = new EntryDto(node, name[(name.LastIndexOf('\\') + 1)..], p.ReadInt64(), p.ReadInt64(), 0, p.ReadInt32(), 0,
+            var trimmed = path.TrimEnd('\\');
+            var entry = new EntryDto(node, trimmed[(trimmed.LastIndexOf('\\') + 1)..], p.ReadInt64(), p.ReadInt64(), 0, p.ReadInt32(), 0,
                 p.ReadInt64(), p.ReadInt64(), p.ReadInt64(), EntryFlags.IsDirectory);
             return new OwnerPlace(path, entry);
         });

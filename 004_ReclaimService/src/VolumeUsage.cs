@@ -11,7 +11,7 @@ public static class VolumeUsage
     /// <summary>
     /// The bytes the volume's bitmap marks allocated, kept in the slot and read again only once the index
     /// has applied changes since the last read and the interval has passed. 0 for a service that only walks,
-    /// which cannot open the volume, and while the bitmap has never been read.
+    /// which cannot open the volume, and while no read has succeeded.
     /// </summary>
     public static long Allocated(VolumeSlot slot, bool walkOnly)
     {
@@ -22,13 +22,13 @@ public static class VolumeUsage
         try
         {
             slot.BitmapAllocated = VolumeBitmapSummary.Read(slot.Drive).AllocatedBytes;
-            slot.BitmapChanges = slot.ChangesApplied;
-            slot.BitmapReadUtc = DateTime.UtcNow;
         }
         catch (Exception)
         {
-            // Unreadable now: the last figure stands.
+            // Unreadable now: the last figure stands until the next read is due.
         }
+        slot.BitmapChanges = slot.ChangesApplied;
+        slot.BitmapReadUtc = DateTime.UtcNow;
         return slot.BitmapAllocated;
     }
 }

@@ -87,6 +87,17 @@ public static class MftRecordParser
     private const uint AttributeSparse = 0x200, AttributeReparsePoint = 0x400;
     private const uint AttributeCompressed = 0x800, AttributeOffline = 0x1000;
 
+    /// <summary>The node flags a file's attributes carry, as $STANDARD_INFORMATION and a directory listing give them.</summary>
+    internal static RecordFlags FlagsOf(uint attributes)
+    {
+        var flags = RecordFlags.None;
+        if ((attributes & AttributeReparsePoint) != 0) flags |= RecordFlags.ReparsePoint;
+        if ((attributes & AttributeCompressed) != 0) flags |= RecordFlags.Compressed;
+        if ((attributes & AttributeSparse) != 0) flags |= RecordFlags.Sparse;
+        if ((attributes & AttributeOffline) != 0) flags |= RecordFlags.Offline;
+        return flags;
+    }
+
     public static ParseOutcome TryParse(Span<byte> record, ParseContext context, out ParsedRecord parsed)
     {
         parsed = default;
@@ -183,10 +194,7 @@ public static class MftRecordParser
                 if (value.Length < 0x24) return ParseOutcome.Malformed;
                 lastWrite = BinaryPrimitives.ReadInt64LittleEndian(value[0x08..]);
                 uint attributes = BinaryPrimitives.ReadUInt32LittleEndian(value[0x20..]);
-                if ((attributes & AttributeReparsePoint) != 0) flags |= RecordFlags.ReparsePoint;
-                if ((attributes & AttributeCompressed) != 0) flags |= RecordFlags.Compressed;
-                if ((attributes & AttributeSparse) != 0) flags |= RecordFlags.Sparse;
-                if ((attributes & AttributeOffline) != 0) flags |= RecordFlags.Offline;
+                flags |= FlagsOf(attributes);
                 // The security id exists only in the 72-byte form NTFS 3.0 introduced.
                 if (value.Length >= 0x38) securityId = BinaryPrimitives.ReadUInt32LittleEndian(value[0x34..]);
             }

@@ -31,9 +31,10 @@ public sealed record VolumeBitmapSummary
     public static unsafe VolumeBitmapSummary Read(char drive)
     {
         using var volume = Win32.OpenVolume(drive);
+        var boot = new byte[4096];
+        MftReader.ReadExact(volume, boot, 0);
+        var bytesPerCluster = NtfsBootSector.Parse(boot).BytesPerCluster;
         var buffer = new byte[1 << 20];
-        MftReader.ReadExact(volume, buffer, 0);
-        var boot = NtfsBootSector.Parse(buffer);
 
         long start = 0, total = 0, allocated = 0;
         int requests = 0;
@@ -66,7 +67,7 @@ public sealed record VolumeBitmapSummary
         {
             TotalClusters = total,
             AllocatedClusters = allocated,
-            BytesPerCluster = boot.BytesPerCluster,
+            BytesPerCluster = bytesPerCluster,
             Requests = requests,
         };
     }

@@ -219,6 +219,8 @@ public sealed class ServiceJobTests
             Assert.Equal((IndexState.Stale, 0L), (status.State, status.VolumeAllocated));
             var names = (await client.GetChildrenAsync(W, 5, SortBy.Name, false, 0, 100)).Entries.Select(e => e.Name);
             Assert.Equal(["app", "docs", "empty", "media", "old"], names.Where(n => !n.StartsWith('$')));
+            var stale = await client.CategoryAsync(W, Category.Stale, DateTime.UtcNow.AddMinutes(1).ToFileTimeUtc());
+            Assert.Equal([@"W:\app", @"W:\docs", @"W:\empty", @"W:\media", @"W:\old"], stale.Hits.Select(h => h.Path).Order());
         }
         finally
         {
