@@ -15,8 +15,6 @@ public static class FrameworkAndIpc
         /// when it refused the reply; null when the desk could not be reached.</summary>
         public static async Task<JsonNode?> SendAsync(JsonObject request)
         {
-            if ((string?)request["op"] != "support.reply") throw new ArgumentException("unknown op " + request["op"]);
-
             var attachments = request["log"]?.GetValue<bool>() == true
                 ? SupportBundle.Collect().Where(p => p.Name is "app-log" or "service-log").Select(p => new Support.Attachment(p.Name, p.Text)).ToList()
                 : [];

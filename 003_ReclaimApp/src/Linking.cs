@@ -30,7 +30,8 @@ public static class Linking
                 // The link is made beside the copy first, so the copy is only replaced by a link that exists.
                 var link = copy + ".reclaim-link";
                 if (!CreateHardLink(link, keep, 0)) throw new Win32Exception(Marshal.GetLastPInvokeError());
-                File.Move(link, copy, overwrite: true);
+                try { File.Move(link, copy, overwrite: true); }
+                catch { File.Delete(link); throw; }
                 linked++;
                 freed += size;
             }

@@ -243,4 +243,101 @@ public sealed partial class MainWindow : Window
             }
         }
     }
+
+    /// <summary>One open support conversation: its messages, its state, and the reply box.</summary>
+    sealed class SupportThread
+    {
+        public MainWindow Owner = null!;
+        public PickedFiles Picked = null!;
+        public string Id = "";
+        public TextBlock Status = null!;
+        public ContentDialog Dialog = null!;
+        public StackPanel Messages = null!;
+        public ScrollViewer Scroller = null!;
+        public TextBox Reply = null!;
+        public TextBlock Problem = null!;
+        public CheckBox FreshLog = null!;
+
+        public async void OnAttachClick(object sender, RoutedEventArgs e)
+            => await Owner.PickFilesAsync(Picked);
+
+        public async Task RefreshAsync()
+        {
+            var thread = await Support.OpenAsync(Id);
+            if (thread == null)
+            {
+                Status.Text = Str.Get("Thread.Offline");
+                return;
+            }
+            if (thread.Subject.Length > 0)
+                Dialog.Title = thread.Subject;
+            Status.Text = thread.State switch
+            {
+                SupportState.AwaitingUs => Str.Get("Thread.WaitingForUs"),
+                SupportState.AwaitingThem => Str.Get("Thread.Answered"),
+                _ => Str.Get("Thread.ClosedThread"),
+            };
+            // The list is rebuilt from scratch on each refresh, so messages are never duplicated.
+            Messages.Children.Clear();
+            foreach (var message in thread.Messages)
+                Messages.Children.Add(Owner.MessageCard(Id, message));
+            // Turns Send back on after a reload; it was turned off while a reply was being sent.
+            Dialog.IsPrimaryButtonEnabled = true;
+            Scroller.UpdateLayout();
+            // Scrolls to the newest message; UpdateLayout runs first so ScrollableHeight includes
+            // the cards just added.
+            Scroller.ChangeView(null, Scroller.ScrollableHeight, null, true);
+        }
+
+        public async void OnSendClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            // Keeps the dialog open after Send, so the thread stays visible and a failed send can
+            // be retried; the deferral holds the button click until the async work below finishes.
+            args.Cancel = true;
+            var deferral = args.GetDeferral();
+            try
+            {
+                var text = Reply.Text.Trim();
+                if (text.Length == 0)
+                {
+                    Reply.Focus(FocusState.Programmatic);
+                    return;
+                }
+                Dialog.IsPrimaryButtonEnabled = false;
+                Problem.Visibility = Visibility.Collapsed;
+                var attachments = new List<Support.Attachment>();
+                if (FreshLog.IsChecked ?? false)
+                {
+                    // Only the app and service logs are attached from the fresh bundle; any other
+                    // pieces are left out.
+                    foreach (var piece in SupportBundle.Collect()
+                                 .Where(p => p.Name is "app-log" or "service-log"))
+                        attachments.Add(new Support.Attachment(piece.Name, piece.Text));
+                }
+                var problem = await Support.ReplyAsync(Id, text, attachments, Picked.ToUploads());
+                if (problem != null)
+                {
+                    Problem.Text = SupportProblemText(problem);
+                    Problem.Visibility = Visibility.Visible;
+                    // Turns Send back on and keeps the typed reply so the user can try again.
+                    Dialog.IsPrimaryButtonEnabled = true;
+                    return;
+                }
+                // Cleared only once the reply has gone, so nothing typed is lost when sending
+                // fails.
+                Reply.Text = "";
+                Picked.Clear();
+                await RefreshAsync();
+            }
+            finally
+            {
+                // Completed in finally so every path, the early returns included, releases the
+                // click; if it were skipped the dialog would stay stuck.
+                deferral.Complete();
+            }
+        }
+
+        public async void OnOpened(ContentDialog sender, ContentDialogOpenedEventArgs args)
+            => await RefreshAsync();
+    }
 }

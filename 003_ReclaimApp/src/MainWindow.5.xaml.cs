@@ -285,6 +285,10 @@ public sealed partial class MainWindow : Window
         FolderMenu.Hide();
         DriveMenu.Hide();
         SortMenu.Hide();
+        // A folder on another drive switches over first, and only while the list holds the drive.
+        if (view.Kind == "folder" && view.Drive is >= 'A' and <= 'Z'
+            && char.ToUpperInvariant(_drive) != char.ToUpperInvariant(view.Drive) && _volumes.Any(v => v.Drive == view.Drive))
+            await OpenVolumeAsync(view.Drive);
         // The view runs as it was saved: with its sort, as SortKey wrote it, and its measure. Unknown
         // sort names fall back to smallest first.
         SetSort(view.Sort switch { "allocated" => SortBy.Allocated, "name" => SortBy.Name, "modified" => SortBy.Modified, "files" => SortBy.FilesFirst, _ => SortBy.Smallest });
@@ -292,10 +296,8 @@ public sealed partial class MainWindow : Window
         switch (view.Kind)
         {
             // Only a saved letter from A to Z opens as a folder; '*' or a lowercase letter falls
-            // through to the search below. Another drive is opened only while the list holds it.
+            // through to the search below.
             case "folder" when view.Drive is >= 'A' and <= 'Z':
-                if (char.ToUpperInvariant(_drive) != char.ToUpperInvariant(view.Drive) && _volumes.Any(v => v.Drive == view.Drive))
-                    await OpenVolumeAsync(view.Drive);
                 // An argument without a backslash cannot be a path, so the drive's top level is
                 // shown instead.
                 if (view.Argument.Contains('\\'))

@@ -122,7 +122,8 @@ public sealed partial class MainWindow
         if (!Licence.IsPro) return;
         var rules = Rules.All.Where(r => r.On && r.Drive == char.ToUpperInvariant(drive)).ToList();
         if (rules.Count == 0) return;
-        var due = await Task.Run(() => rules.SelectMany(Due).Where(d => !Staged.Holds(d.Path)).ToList());
+        // Read off the UI thread; the staged list is asked on it, where staging changes it.
+        var due = (await Task.Run(() => rules.SelectMany(Due).ToList())).Where(d => !Staged.Holds(d.Path)).ToList();
         foreach (var (rule, path, bytes) in due)
             Staged.Add(new StagedItem(drive, path, bytes, 1, false, Str.Get("Stage.ByRule", rule.Folder, rule.Days), DateTime.UtcNow));
         if (due.Count > 0)
