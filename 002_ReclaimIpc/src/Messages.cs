@@ -41,7 +41,7 @@ public readonly record struct DiskHealthDto(
     public string Bus => BusType switch
     {
         17 => "NVMe", 11 => "SATA", 7 => "USB", 10 => "SAS",
-        8 => "RAID", 15 => "SD", 16 => "MMC", 1 => "SCSI", 3 => "ATA",
+        8 => "RAID", 12 => "SD", 13 => "MMC", 1 => "SCSI", 3 => "ATA",
         14 => "virtual", _ => "",
     };
 

@@ -36,9 +36,10 @@ public static class PathHash
                 continue;
             }
 
-            // Non-ASCII characters are lowered with invariant casing and hashed as UTF-8.
-            foreach(var b in System.Text.Encoding.UTF8.GetBytes(
-                char.ToLowerInvariant(c).ToString()))
+            // Non-ASCII characters are lowered with invariant casing and hashed as UTF-8; a
+            // surrogate pair is taken whole, as one character.
+            foreach(var b in System.Text.Encoding.UTF8.GetBytes(char.IsSurrogatePair(path, i)
+                ? path.Substring(i++, 2).ToLowerInvariant() : char.ToLowerInvariant(c).ToString()))
                 hash = (hash ^ b) * Prime;
         }
 
