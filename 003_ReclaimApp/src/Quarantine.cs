@@ -220,6 +220,7 @@ public static class Quarantine
     public static IReadOnlyList<string> Restore(Batch batch)
     {
         var failures = new List<string>();
+        var still = new List<HeldItem>();
         foreach (var item in batch.Items)
         {
             try
@@ -229,6 +230,7 @@ public static class Quarantine
                 if (File.Exists(item.Original) || Directory.Exists(item.Original))
                 {
                     failures.Add(item.Original + " — something is there again");
+                    still.Add(item);
                     continue;
                 }
 
@@ -240,13 +242,16 @@ public static class Quarantine
                 if (item.IsDirectory) Directory.Move(item.Held, item.Original);
                 else File.Move(item.Held, item.Original);
             }
-            catch (Exception ex) { failures.Add($"{item.Original} — {ex.Message}"); }
+            catch (Exception ex) { failures.Add($"{item.Original} — {ex.Message}"); still.Add(item); }
         }
 
         // The batch's folder is only taken away once it is empty of real contents — anything
         // that could not come back is still there, and a "restore" that throws files away is
-        // not one.
+        // not one. Its manifest then keeps only those, so a later restore finds just them.
         if (failures.Count == 0) TryRemove(batch.Folder);
+        else if (still.Count < batch.Items.Count)
+            try { WriteManifest(batch.Folder, batch.WhenUtc, still); }
+            catch (Exception ex) { failures.Add($"{batch.Folder} — {ex.Message}"); }
 
         return failures;
     }

@@ -34,6 +34,30 @@ public class QuarantineTests
     }
 
     [Fact]
+    public void RestoreThatPartlyFailsKeepsOnlyWhatIsStillHeld()
+    {
+        Directory.CreateDirectory(Path.Combine(Home.Folder, "live"));
+        string blocked = Live("blocked.txt"), free = Live("free.txt");
+        File.WriteAllText(blocked, "1");
+        File.WriteAllText(free, "22");
+        var when = new DateTime(2026, 3, 3, 10, 0, 0, DateTimeKind.Utc);
+        var result = Quarantine.Hold(Drive, [new StagedItem(Drive, blocked, 1, 1, false, "", when),
+            new StagedItem(Drive, free, 2, 1, false, "", when)], when);
+
+        File.WriteAllText(blocked, "new");
+        var batch = Assert.Single(Quarantine.Batches([Drive]), b => b.Folder == result.Folder);
+        Assert.Contains("blocked.txt", Assert.Single(Quarantine.Restore(batch)));
+        File.Delete(blocked);
+
+        // The retry finds only the item that did not come back, and then the batch clears.
+        batch = Assert.Single(Quarantine.Batches([Drive]), b => b.Folder == result.Folder);
+        Assert.Equal((blocked, 1L), (Assert.Single(batch.Items).Original, batch.Bytes));
+        Assert.Empty(Quarantine.Restore(batch));
+        Assert.Equal(("1", "22"), (File.ReadAllText(blocked), File.ReadAllText(free)));
+        Assert.False(Directory.Exists(result.Folder));
+    }
+
+    [Fact]
     public void HoldPutsBackWhatMovedWhenAnItemRefuses()
     {
         Directory.CreateDirectory(Path.Combine(Home.Folder, "live"));
