@@ -90,13 +90,13 @@ public sealed partial class MainWindow : Window
         }
         catch (ServiceException ex)
         {
-            // Only a ServiceException reaches the warning line, and only when
-            // ExplainIfReadingAsync has not already explained it.
+            // A ServiceException reaches the warning line only when ExplainIfReadingAsync has not
+            // already explained it.
             if (!await ExplainIfReadingAsync(ex)) WarnText.Text = ex.Message;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Nothing broke, there is just nothing to report. Say nothing.
+            WarnText.Text = ex.Message;
         }
     }
 
@@ -381,7 +381,7 @@ public sealed partial class MainWindow : Window
             await RefreshVisibleAsync();
         }
 
-        if (failures.Count > 0)
+        if (failures.Count > 0 || refused.Count > 0)
         {
             await Tell(
                 moved > 0 ? Str.Get("Quar.SomeNotMoved") : Str.Get("Quar.NoneMoved"),

@@ -629,12 +629,14 @@ public sealed partial class MainWindow : Window
         // what the folder holds now is the truth, whatever the shell's exit value claims
         try
         {
-            // If re-listing fails, left becomes empty, so every item is counted as gone.
             left = await Task.Run(() => Deletion.Contents(path));
         }
-        catch (Exception)
+        catch (Exception error)
         {
-            left = [];
+            // Unread, nothing counts as gone: the index and the rows stay as they are.
+            App.Note($"Empty: {path} could not be listed again - {error.Message}");
+            await Tell(path, Str.Get("Empty.Unreadable", error.Message));
+            return;
         }
 
         // Names are matched case-insensitively, as Windows paths are. An item missing from the new
