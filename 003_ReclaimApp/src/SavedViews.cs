@@ -76,10 +76,8 @@ public static class SavedViews
             foreach (var line in File.ReadAllLines(Path))
             {
                 var fields = line.Split('\t');
-                // A line with an empty name is dropped, and so is one whose drive field is empty,
-                // as fields[1][0] then throws and the catch ends the read, keeping the views
-                // before it.
-                if (fields.Length >= 6 && fields[0].Length > 0)
+                // A line with an empty name or an empty drive field is dropped on its own.
+                if (fields.Length >= 6 && fields[0].Length > 0 && fields[1].Length > 0)
                     views.Add(new SavedView(fields[0], fields[1][0], fields[2], fields[3], fields[4], fields[5]));
             }
         }

@@ -130,9 +130,9 @@ public static class Staged
             foreach (var line in File.ReadAllLines(Path))
             {
                 var f = line.Split('\t');
-                // Lines with fewer than seven fields or an empty path are skipped, so a damaged
-                // line loses only itself.
-                if (f.Length < 7 || f[1].Length == 0) continue;
+                // Lines with fewer than seven fields, an empty drive or an empty path are skipped,
+                // so a damaged line loses only itself.
+                if (f.Length < 7 || f[0].Length == 0 || f[1].Length == 0) continue;
                 items.Add(new StagedItem(
                     f[0][0],
                     f[1],
