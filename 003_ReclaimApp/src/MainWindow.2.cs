@@ -87,6 +87,8 @@ public sealed partial class MainWindow
             IsPrimaryButtonEnabled = false,
         };
         Widen(dialog, 600);
+        // Typing enables Send once the reply holds more than blanks, as the send handler asks.
+        reply.TextChanged += (_, _) => dialog.IsPrimaryButtonEnabled = reply.Text.Trim().Length > 0;
 
         dialog.PrimaryButtonClick += async (d, e) =>
         {
