@@ -125,8 +125,8 @@ public sealed partial class MainWindow : Window
         // Keeps its place when sorted by share; otherwise goes last.
         switch (_sort)
         {
-            case SortBy.Name:
-            case SortBy.Kind:
+            case SortBy.Allocated:
+            case SortBy.Logical:
                 // The list is copied before the search because the roots collection has no
                 // FindIndex of its own.
                 var at = _roots.ToList().FindIndex(r => r.EffectiveShare < _outsideRow.EffectiveShare);
@@ -159,12 +159,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void Place(List<FolderNode> rows, FolderNode group)
     {
-        // This applies the same placement rule as the synthetic row. Under Name and Kind the group
+        // This applies the same placement rule as the synthetic row. Under the size sorts the group
         // goes ahead of the first row with a smaller share. Under every other sort it is appended.
         switch (_sort)
         {
-            case SortBy.Name:
-            case SortBy.Kind:
+            case SortBy.Allocated:
+            case SortBy.Logical:
                 var at = rows.FindIndex(r => r.EffectiveShare < group.EffectiveShare);
                 if (at < 0)
                 {
@@ -332,9 +332,10 @@ public sealed partial class MainWindow : Window
             Explain(path + "\n\n" + ex.Message);
             return;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any other failure is dropped silently and the scope stays as it is.
+            // Any other failure is shown the same way, and the scope stays as it is.
+            Explain(path + "\n\n" + ex.Message);
             return;
         }
 
