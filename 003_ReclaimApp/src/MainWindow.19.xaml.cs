@@ -71,16 +71,16 @@ public sealed partial class MainWindow
                     hits.Add((hit, isVideo));
                 }
 
+                // The drive may change while the page request is awaited; stop so results from the
+                // old drive are never shown against the new one.
+                if (drive != _drive)
+                    return;
+
                 // A short page means the listing ran out; total zero covers an empty drive.
                 // Otherwise paging stops once 20000 hits are gathered, so at most one page past
                 // that limit is held.
                 if (page.Count < 4096 || total == 0)
                     break;
-
-                // The drive may change while the page request is awaited; stop so results from the
-                // old drive are never shown against the new one.
-                if (drive != _drive)
-                    return;
             }
         }
         catch (ServiceException ex)

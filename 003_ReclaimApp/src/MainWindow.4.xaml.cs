@@ -65,13 +65,16 @@ public sealed partial class MainWindow : Window
         catch (ServiceException ex)
         {
             // Service errors carry a message meant for the user, so it replaces the note; other
-            // failures fall through to the silent catch below.
+            // failures are noted below the same way.
             _searchNote = ex.Message;
             WarnText.Text = _searchNote;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // The window went away, or the connection dropped; there is nothing useful to show either way.
+            // Any other failure, such as a dropped connection, is noted too, so the last results
+            // are not left standing under the new filter.
+            _searchNote = ex.Message;
+            WarnText.Text = _searchNote;
         }
         finally
         {

@@ -567,16 +567,17 @@ public sealed partial class MainWindow
     async void OnShowInExplorerClicked(object sender, RoutedEventArgs e)
     {
         if (_rightTapped is null || _client is null || _rightTapped.IsGroup) return;
+        var node = _rightTapped;
 
         try
         {
-            // The subject is read before the await and again after it; another right-click in
-            // between changes the row used for IsDirectory.
-            var path = await _client.GetPathAsync(_rightTapped.Drive, _rightTapped.NodeId);
+            // The subject is kept before the await, so another right-click in between leaves the
+            // row used for IsDirectory as it was.
+            var path = await _client.GetPathAsync(node.Drive, node.NodeId);
             Process.Start(new ProcessStartInfo
             {
                 FileName = "explorer.exe",
-                Arguments = _rightTapped.IsDirectory ? $"\"{path}\"" : $"/select,\"{path}\"",
+                Arguments = node.IsDirectory ? $"\"{path}\"" : $"/select,\"{path}\"",
                 UseShellExecute = true,
             });
         }

@@ -42,7 +42,7 @@ public static class ShellMenu
                 using var k = Registry.CurrentUser.OpenSubKey($@"{Places[0].Path}\{Verb}");
                 // No per-user key but a machine-wide one means the verb shows unless hidden, so it
                 // counts as installed.
-                if (k is null) return MachineWide();
+                if (k is null) return MachineWide(Places[0].Path);
                 // A per-user LegacyDisable value hides the verb.
                 return k.GetValue("LegacyDisable") is null;
             }
@@ -50,11 +50,11 @@ public static class ShellMenu
         }
     }
 
-    private static bool MachineWide()
+    private static bool MachineWide(string path)
     {
         try
         {
-            using var k = Registry.LocalMachine.OpenSubKey($@"{Places[0].Path}\{Verb}");
+            using var k = Registry.LocalMachine.OpenSubKey($@"{path}\{Verb}");
             return k is not null;
         }
         catch (Exception) { return false; }
@@ -103,7 +103,7 @@ public static class ShellMenu
     private static void Hide(string path)
     {
         // Not registered machine-wide: the verb is this user's own, so remove it outright.
-        if (!MachineWide()) { Registry.CurrentUser.DeleteSubKeyTree($@"{path}\{Verb}", throwOnMissingSubKey: false); return; }
+        if (!MachineWide(path)) { Registry.CurrentUser.DeleteSubKeyTree($@"{path}\{Verb}", throwOnMissingSubKey: false); return; }
 
         // Machine-wide: hide it for this user instead.
         using var verb = Registry.CurrentUser.CreateSubKey($@"{path}\{Verb}")
