@@ -72,7 +72,7 @@ public sealed class NodeStore
     public NodeStore(int capacity)
     {
         _parent     = new(MaxBlocks, NoNode);
-        _nameOffset = new(MaxBlocks);
+        _nameOffset = new(MaxBlocks, -1);   // unnamed, in blocks added after interning too
         _nameLength = new(MaxBlocks);
         _nameWriter = new(MaxBlocks);
         _flags      = new(MaxBlocks);
@@ -1202,8 +1202,9 @@ public sealed class NodeStore
 
         // Only sizes reach the ancestors for an in-place update; counts do not change.
         if (deltaLogical == 0 && deltaAllocated == 0) return ApplyOutcome.Unchanged;
-        // Only the size change climbs, since the node was already counted.
-        Propagate(parent, new Rollup(deltaLogical, deltaAllocated, 0, 0), sign: +1);
+        // Only the size change climbs, since the node was already counted. A root is its own
+        // parent, and its own slot took the change above.
+        if (parent != node) Propagate(parent, new Rollup(deltaLogical, deltaAllocated, 0, 0), sign: +1);
         return ApplyOutcome.Updated;
     }
 
@@ -1396,8 +1397,8 @@ public sealed class NodeStore
         var stack = new Stack<int>();
         foreach (int node in nodes)
         {
-            // A node already detached by an earlier directory's walk is skipped on the second
-            // visit.
+            // A node already gone is skipped; one listed again by another node's walk is
+            // detached once, below.
             if ((uint)node >= (uint)Capacity || !IsLive(node)) continue;
             if (!IsDirectory(node)) { detach.Add(node); continue; }
             stack.Push(node);
@@ -1410,8 +1411,10 @@ public sealed class NodeStore
             }
         }
         // Children before their parents, for the same reason Forget's walk is reversed.
-        for (int i = detach.Count - 1; i >= 0; i--) Detach(detach[i]);
-        return detach.Count;
+        int removed = 0;
+        for (int i = detach.Count - 1; i >= 0; i--)
+            if (IsLive(detach[i])) { Detach(detach[i]); removed++; }
+        return removed;
     }
 
     public long RollupBytesResident => (_rollupSlot?.ResidentBytes(4) ?? 0)
@@ -1444,8 +1447,8 @@ public sealed class NodeStore
         var ids = new int[Capacity];
         for (int node = 0; node < Capacity; node++)
         {
-            // Records with a zero flag byte never existed, so their id stays 0.
-            if ((byte)_flags[node] == 0) continue;
+            // Records with a zero flag byte never existed, so they read as unnamed.
+            if ((byte)_flags[node] == 0) { ids[node] = -1; continue; }
             int length = _nameLength[node];
             // -1 marks no name; NameUtf8 and NameIsEmpty read any negative id as empty.
             if (length == 0) { ids[node] = -1; continue; }

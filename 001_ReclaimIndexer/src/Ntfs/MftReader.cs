@@ -170,12 +170,18 @@ public sealed class MftReader
             });
         }
 
-        // The writer is completed only after every reader has finished. That lets ReadAllAsync in
-        // the parsers end once the queue drains.
+        // The writer is completed only after every reader has finished, faulted or not. That lets
+        // ReadAllAsync in the parsers end once the queue drains.
         var finisher = Task.Run(async () =>
         {
-            await Task.WhenAll(readTasks);
-            queue.Writer.Complete();
+            try
+            {
+                await Task.WhenAll(readTasks);
+            }
+            finally
+            {
+                queue.Writer.Complete();
+            }
         });
 
         var parseTasks = new Task[width];

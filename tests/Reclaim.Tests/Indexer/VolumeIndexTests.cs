@@ -97,6 +97,10 @@ public sealed class VolumeIndexTests(Volumes volumes) : IClassFixture<Volumes>
         Assert.True(store.IsDirectory(deep) && !store.IsDirectory(note));
         // ntfs-3g maps root to the Administrators group as owner.
         Assert.Equal("S-1-5-32-544", index.OwnerOf(store.SecurityId(note)));
+        // A record never used reads as unnamed, as does one in a block added after the names were interned.
+        int unused = store.Capacity - 1;
+        Assert.True(store.Reach(store.Capacity));
+        Assert.Equal(("", ""), (store.NameString(unused), store.NameString(store.Capacity - 1)));
     }
 
     [Fact]
@@ -136,6 +140,21 @@ public sealed class VolumeIndexTests(Volumes volumes) : IClassFixture<Volumes>
                 (record.ParentRecordNumber, record.LogicalBytes, record.AllocatedBytes, record.Flags));
             Assert.Equal(store.NameString(node), fetcher.LastName.ToString());
         }
+    }
+
+    [Fact]
+    public void AChangeInTheRootsOwnSizeIsCountedOnce()
+    {
+        using var index = VolumeIndex.Open('Z');
+        using var volume = Win32.OpenVolume('Z');
+        var fetcher = new MftRecordFetcher(volume, index.Map!);
+        var store = index.Store;
+        Assert.Equal(FetchStatus.Live, fetcher.TryFetch(5, out var root));
+        var before = store.RollupOf(5);
+
+        var grown = root with { AllocatedBytes = root.AllocatedBytes + 4096 };
+        Assert.Equal(NodeStore.ApplyOutcome.Updated, store.Apply(store.CreateWriter(), 5, grown, fetcher.LastName));
+        Assert.Equal(before.Allocated + 4096, store.RollupOf(5).Allocated);
     }
 
     [Fact]
@@ -189,6 +208,15 @@ public sealed class VolumeIndexTests(Volumes volumes) : IClassFixture<Volumes>
         // The walk lists Y:\ through its filesystem, which the stand-in serves only from a mount.
         var walk = Assert.Throws<Win32Exception>(() => VolumeIndex.Open('Y'));
         Assert.Equal(21, walk.NativeErrorCode);
+    }
+
+    [Fact]
+    public async Task AReaderThatFailsEndsTheScanWithItsFault()
+    {
+        // The reader reports each chunk it queued; a failure there stands for a read that failed.
+        var scan = Task.Run(() => MftReader.Scan('Z', progress: (_, _) => throw new IOException("unreadable")));
+        var fault = await Assert.ThrowsAsync<IOException>(() => scan.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal("unreadable", fault.Message);
     }
 
     [Fact]
