@@ -143,8 +143,8 @@ public static class SecurityDescriptors
         var runs = new List<DataRun>(64);
         foreach (var (_, attr) in segments)
         {
-            // The shared list collects runs across segments; each segment adds its runs on top of
-            // the ones already there.
+            // Each segment's own runs are read, and their bytes follow the earlier segments'.
+            runs.Clear();
             if (!NtfsAttributes.TryDecodeMappingPairs(attr, runs)) return null;
             foreach (var run in runs)
             {
