@@ -1092,7 +1092,7 @@ public sealed partial class QueryHandler
             {
                 throw new ServiceException(ErrorCode.Unavailable, $"{drive}: is still being read; that item has not been reached yet.");
             }
-            _writer.WriteString(store.GetPath(node, $"{drive}:\\"));
+            WriteReadablePath(store, node, drive);
             return;
         }
 
@@ -1101,12 +1101,27 @@ public sealed partial class QueryHandler
         {
             var store = slot.Index.Store;
             RequireNode(store, node);
-            _writer.WriteString(store.GetPath(node, $"{drive}:\\"));
+            WriteReadablePath(store, node, drive);
         }
         finally
         {
             slot.Gate.Release();
         }
+    }
+
+    /// <summary>
+    /// A node's path, sent only when the caller may read the folder holding it - the refusal names
+    /// no path.
+    /// </summary>
+    private void WriteReadablePath(NodeStore store, int node, char drive)
+    {
+        var root = $"{drive}:\\";
+        var folder = store.Parent(node);
+        if (!CanRead(drive, folder, store.Exists(folder) ? store.GetPath(folder, root) : root))
+        {
+            throw new ServiceException(ErrorCode.AccessDenied, "You do not have permission to read the folder that holds that item.");
+        }
+        _writer.WriteString(store.GetPath(node, root));
     }
 
     private void GetChildren(byte[] payload)

@@ -1,8 +1,9 @@
 // Stand-in for the Windows host: .NET's Windows-only pipe-security API, compiled into the
 // assemblies that call it only when the build is not on Windows. The access rules are kept, and
-// a pipe that only the current user may open is created current-user-only; any other is an
-// ordinary pipe. A Windows pipe goes with its process, where the socket behind one here stays: so
-// a first instance is refused only while a server still answers on the name.
+// a pipe that only the current user may open is created current-user-only, one that every
+// signed-in user may use is opened to every user, and any other is an ordinary pipe. A Windows
+// pipe goes with its process, where the socket behind one here stays: so a first instance is
+// refused only while a server still answers on the name.
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -38,6 +39,11 @@ internal static class NamedPipeServerStreamAcl
         using var self = WindowsIdentity.GetCurrent();
         if (pipeSecurity is { Rules.Count: > 0 } && pipeSecurity.Rules.All(r => r.IdentityReference.Value == self.User!.Value))
             options |= PipeOptions.CurrentUserOnly;
-        return new NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+        var pipe = new NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+        // A pipe that every signed-in user may read and write has a socket that every user may open.
+        if (pipeSecurity is not null && pipeSecurity.Rules.Any(r => r.IdentityReference.Value == "S-1-5-11"))
+            File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName), UnixFileMode.UserRead | UnixFileMode.UserWrite
+                | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
+        return pipe;
     }
 }

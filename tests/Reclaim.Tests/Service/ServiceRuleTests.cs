@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Reclaim.Indexer;
 using Reclaim.Indexer.Native;
@@ -29,6 +31,39 @@ public sealed class ServiceRuleTests(RunningService service)
         Assert.Equal(ErrorCode.BadPath, await Refusal(() => client.GetChildrenAsync(W, report.NodeId, SortBy.Name, false, 0, 10)));
         Assert.Equal(ErrorCode.BadPath, await Refusal(() => client.GetPathAsync(W, int.MaxValue)));
         Assert.Single(await client.ListVolumesAsync());
+    }
+
+    [DllImport("libc")]
+    private static extern int seteuid(uint uid);
+
+    [Fact]
+    public async Task A_caller_who_is_not_elevated_is_told_no_path_in_a_folder_it_may_not_read()
+    {
+        var (client, _) = await ServiceJobTests.ReadyAsync();
+        using var _c = client;
+        var report = await ServiceJobTests.ChildAsync(client, (await ServiceJobTests.ChildAsync(client, 5, "docs")).NodeId, "report.bin");
+
+        // The service knows its caller by the user that connected: here nobody, who may read no folder of W:.
+        using var pipe = new NamedPipeClientStream(".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        Assert.Equal(0, seteuid(65534));
+        try { pipe.Connect(5_000); }
+        finally { Assert.Equal(0, seteuid(0)); }
+        async Task<(Opcode Opcode, byte[] Payload)> Ask(Opcode opcode, PayloadWriter request)
+        {
+            await Frame.WriteAsync(pipe, opcode, request.Written.ToArray());
+            return (await Frame.ReadAsync(pipe))!.Value;
+        }
+        var hello = new PayloadWriter();
+        hello.WriteUInt16(Protocol.Version);
+        Assert.Equal(0, (await Ask(Opcode.Hello, hello)).Payload[^1]); // not an elevated administrator
+
+        var getPath = new PayloadWriter();
+        getPath.WriteChar(W);
+        getPath.WriteInt32(report.NodeId);
+        var (opcode, payload) = await Ask(Opcode.GetPath, getPath);
+        Assert.Equal(Opcode.Error, opcode);
+        Assert.Equal(ErrorCode.AccessDenied, (ErrorCode)new PayloadReader(payload).ReadUInt16());
+        Assert.DoesNotContain("docs", System.Text.Encoding.UTF8.GetString(payload));
     }
 
     [Fact]
