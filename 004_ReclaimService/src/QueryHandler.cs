@@ -847,7 +847,13 @@ public sealed partial class QueryHandler
                         if (size >= parameter)
                         {
                             unclipped.Add(i);
-                            bytes += size;
+                            // A large folder inside a large folder is already in that folder's bytes.
+                            var parent = store.Parent(i);
+                            if (parent == i || (uint)parent >= (uint)store.Capacity || !store.InUse(parent)
+                                || store.RollupOf(parent).Allocated < parameter)
+                            {
+                                bytes += size;
+                            }
                         }
                     }
                     break;

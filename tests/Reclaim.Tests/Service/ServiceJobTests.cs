@@ -99,11 +99,13 @@ public sealed class ServiceJobTests
     [Fact]
     public async Task Answers_each_category()
     {
-        var (client, _) = await ReadyAsync();
+        var (client, status) = await ReadyAsync();
         using var _c = client;
         var large = await client.CategoryAsync(W, Category.Large, 350_000);
         Assert.Contains(large.Hits, h => h.Path == @"W:\media");
         Assert.DoesNotContain(large.Hits, h => h.Path == @"W:\docs\deep");
+        // W:\media is inside the volume's own folder, so its bytes are counted once, in the volume's.
+        Assert.Equal(status.TreeAllocated, large.Allocated);
 
         // Only the top of a chain of empty folders, and of stale places.
         var empty = await client.CategoryAsync(W, Category.Empty);
