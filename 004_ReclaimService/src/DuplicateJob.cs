@@ -25,6 +25,7 @@ public sealed class DuplicateJob
     public void Start(long minBytes, bool clonesPossible, Func<List<DuplicateScan.Candidate>> candidates,
                      long budgetBytes, Action<string> log)
     {
+        CancellationTokenSource source;
         lock (_gate)
         {
             if (Running && MinBytes == minBytes) return;        // the click the user already started
@@ -42,10 +43,9 @@ public sealed class DuplicateJob
             Progress.BytesRead = 0;
             Progress.BudgetSpent = false;
 
-            _stopping = new CancellationTokenSource();
+            source = _stopping = new CancellationTokenSource();
         }
-        var source = _stopping;
-        var stop = _stopping.Token;
+        var stop = source.Token;
         _ = Task.Run(() =>
         {
             var timer = System.Diagnostics.Stopwatch.StartNew();
@@ -74,7 +74,7 @@ public sealed class DuplicateJob
             }
             catch (Exception e)
             {
-                lock (_gate) { Error = e.Message; Running = false; Finished = false; }
+                lock (_gate) if (_stopping == source) { Error = e.Message; Running = false; Finished = false; }
                 log("duplicates: stopped — " + e.Message);
             }
         }, stop);
