@@ -714,11 +714,18 @@ public sealed class IndexManager : IAsyncDisposable
         {
             if (slot.Index is null) return; // a concurrent Release won the gate first
 
+            // A build under way keeps the old index readable until its own lands, and disposes it
+            // itself; the state is checked and changed under the lock Request claims a build with.
+            lock (_slotsLock)
+            {
+                if (slot.State == IndexState.Building) return;
+                slot.State = IndexState.NotIndexed; // a released volume has no index; the next request rebuilds
+            }
+
             var wasHolding = slot.ResidentBytes;
 
             slot.Index.Dispose();
             slot.Index = null;
-            slot.State = IndexState.NotIndexed; // a released volume has no index; the next request rebuilds
             slot.Message = "released: " + why;
             slot.ResidentBytes = 0;
             slot.Evictions++;
