@@ -41,9 +41,14 @@ internal static class NamedPipeServerStreamAcl
             options |= PipeOptions.CurrentUserOnly;
         var pipe = new NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
         // A pipe that every signed-in user may read and write has a socket that every user may open.
-        if (pipeSecurity is not null && pipeSecurity.Rules.Any(r => r.IdentityReference.Value == "S-1-5-11"))
-            File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName), UnixFileMode.UserRead | UnixFileMode.UserWrite
-                | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
+        // Its mode is set once, when the socket is made: a later instance may be made while a
+        // client is impersonated, which on this host switches the whole process's user.
+        const UnixFileMode everyone = UnixFileMode.UserRead | UnixFileMode.UserWrite
+            | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.OtherRead | UnixFileMode.OtherWrite;
+        var socket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
+        if (pipeSecurity is not null && pipeSecurity.Rules.Any(r => r.IdentityReference.Value == "S-1-5-11")
+            && File.GetUnixFileMode(socket) != everyone)
+            File.SetUnixFileMode(socket, everyone);
         return pipe;
     }
 }

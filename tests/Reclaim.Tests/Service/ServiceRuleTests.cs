@@ -33,8 +33,13 @@ public sealed class ServiceRuleTests(RunningService service)
         Assert.Single(await client.ListVolumesAsync());
     }
 
+    // setresuid made straight to the kernel changes the calling thread's user alone; the service's
+    // threads in this process stay root, as libc's seteuid would not leave them.
     [DllImport("libc")]
-    private static extern int seteuid(uint uid);
+    private static extern long syscall(long number, int ruid, int euid, int suid);
+
+    private static long SetThreadUser(int euid)
+        => syscall(RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 147 : 117, -1, euid, -1);
 
     [Fact]
     public async Task A_caller_who_is_not_elevated_is_told_no_path_in_a_folder_it_may_not_read()
@@ -45,9 +50,9 @@ public sealed class ServiceRuleTests(RunningService service)
 
         // The service knows its caller by the user that connected: here nobody, who may read no folder of W:.
         using var pipe = new NamedPipeClientStream(".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        Assert.Equal(0, seteuid(65534));
+        Assert.Equal(0, SetThreadUser(65534));
         try { pipe.Connect(5_000); }
-        finally { Assert.Equal(0, seteuid(0)); }
+        finally { Assert.Equal(0, SetThreadUser(0)); }
         async Task<(Opcode Opcode, byte[] Payload)> Ask(Opcode opcode, PayloadWriter request)
         {
             await Frame.WriteAsync(pipe, opcode, request.Written.ToArray());
